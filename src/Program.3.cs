@@ -1,0 +1,258 @@
+using System.Reactive.Linq;
+using ChatManagerShared;
+using Websocket.Client;
+using System.Xml.Linq;
+using System.Xml.XPath;
+using ChatManagerShared.ChatM;
+using ChatManagerShared.LogV2;
+using Formatting = Newtonsoft.Json.Formatting;
+using Log = Serilog.Log;
+using System.Net.Http.Headers;
+using Newtonsoft.Json;
+using System.Web;
+using System.Net.Http.Json;
+
+namespace ElmeMex
+{
+    public partial class Program
+    {
+        public static OlxCoIdOutbox Outbox = null;
+        public static Chatbot Bot = null;
+        public static Chatbot Bot2 = null;
+        public static AxInbox Inbox = null;
+
+        public static DateTime lastEmail = DateTime.Now;
+        public static int emailCount = 0;
+
+        public static ChatSessions Session = new ChatSessions();
+
+        public static OlxCoIdSession OlxSession = new OlxCoIdSession();
+        public static readonly ManualResetEvent ExitEvent = new ManualResetEvent(false);
+
+        public static List<ListRabbit> ListPsnRbt = new List<ListRabbit>();
+
+        public static string[] extAudio = new string[] { ".mp3", ".wav", ".ogg", ".flac", ".aac", ".mpga" };
+
+        //Handle Lost Connection
+        static bool isReconnecting = false;
+        static int reconnectCount = 0;
+        public static bool IsExpired = false;
+
+        //Handle Websocket Problem
+        static int TimeReconnected = 15;
+        static int MaxReconnected = 3;
+        static int CountReconnected = 0;
+        static bool IsRunningReconnect = false;
+        static Boolean IsConnected = true;
+        static CancellationTokenSource cancellationTokenSourceReconnnect = new CancellationTokenSource();
+        static CancellationTokenSource cancellationTokenSourceping = new CancellationTokenSource();
+        static int CountPing = 2;
+        //End of Handle Websocket Problem
+
+        #region Sending Audio
+        public async static Task<object> SendMessageAudio(HttpResponseMessage resultFile, HttpClientHandler clientHandler, string To, string UrlAudio, string Msg, long CampaignId = 0, long CampaignResultId = 0, long SenderAccountId = 0, string IdPesanOlx = null)
+        {
+            // Step records the last stage reached, so the log line in either error path shows
+            // where the upload or send stopped.
+            int Step = 0;
+            SendVoice Hasil = new SendVoice();
+            try
+            {
+                #region first upload to panamera service
+                Step = 1;
+                // A new HttpClient is built on the caller's handler for every call and is never
+                // disposed; the handler carries the session cookies and certificate settings the
+                // upload needs.
+                HttpClient HttpClient = new HttpClient(clientHandler);
+                HttpClient.DefaultRequestHeaders.Add("X-Chat-Request-Id", "YOUR_CHAT_REQUEST_ID");
+                Step = 2;
+                var formData = new MultipartFormDataContent();
+                var byteArrayFile = await resultFile.Content.ReadAsByteArrayAsync();
+                var fileContent = new ByteArrayContent(byteArrayFile);
+                Step = 3;
+                // The extension of UrlAudio drives both the file name and the content type;
+                // "clip.mp3" gives "mp3" and a part sent as "audio/mp3", and a URL with no
+                // extension falls back to "wav".
+                var ext = Path.GetExtension(UrlAudio).Replace(".", "");
+                if (string.IsNullOrEmpty(ext)) ext = "wav";
+                Step = 4;
+                var fileName = Path.GetFileName(UrlAudio);
+                // Appends the extension only when the name lacks it, so "clip" becomes "clip.wav"
+                // and "clip.mp3" stays as it is.
+                if (!fileName.Contains("." + ext)) fileName = fileName + "." + ext;
+                Step = 5;
+                fileContent.Headers.ContentType = MediaTypeHeaderValue.Parse("audio/" + ext);
+                // The upload service reads the file from the "voice" form field.
+                formData.Add(fileContent, "voice", fileName);
+
+                Step = 6;
+                string urlUploadFile = "https://xchat.olx.co.id/service/voice";
+                var resultUpload = await HttpClient.PostAsync(urlUploadFile, formData);
+
+                Step = 7;
+                if (resultUpload.IsSuccessStatusCode)
+                {
+                    Step = 8;
+                    string responseUploadFile = await resultUpload.Content.ReadAsStringAsync();
+
+                    Step = 9;
+                    // Only the "url" member of the upload response is used; if it is missing, url
+                    // is null and the XAttribute built from it throws, which lands in the catch
+                    // with Step at 11.
+                    dynamic rsUpload = JsonConvert.DeserializeObject<dynamic>(responseUploadFile);
+                    if (rsUpload != null)
+                    {
+                        #endregion
+                        #region Send Message
+                        Step = 10;
+                        // To must hold "{userId}_{itemId}"; a value with no underscore makes
+                        // Split("_")[1] throw here. The body is fixed fallback text shown to
+                        // clients that cannot play voice messages.
+                        SendVoice SendVoice = new SendVoice()
+                        {
+                            from = objUserLogin.id + "_olxid@olxid",
+                            to = To.Split("_")[0] + "_olxid@olxid",
+                            type = "chat",
+                            id = IdPesanOlx,
+                            body = @"Pesan suara baru diterima. Perbarui aplikasi untuk mendengarkan!",
+                            extras = new SendVoiceExtras()
+                            {
+                                itemId = To.Split("_")[1],
+                                creation_source = "panamera",
+                                app_key = "panamera"
+                            },
+                            voice = new SendVoiceVoice()
+                            {
+                                url = rsUpload.url
+                            }
+                        };
+
+                        Step = 11;
+                        XNamespace jabberClientNamespace = "jabber:client";
+                        XNamespace chatMarkersNamespace = "urn:xmpp:chat-markers:0";
+                        XNamespace xmppExtrasNamespace = "urn:xmpp:extras";
+                        XNamespace xmppTypeNamespace = "urn:xmpp:type";
+
+                        // The markable and voice elements set xmlns explicitly to match their
+                        // element namespace, so the stanza carries the chat-markers and voice-type
+                        // declarations on the elements themselves.
+                        XDocument xmlDocument = new XDocument(
+                            new XElement(jabberClientNamespace + "message",
+                                new XAttribute("to", SendVoice.to),
+                                new XAttribute("from", SendVoice.from),
+                                new XAttribute("type", SendVoice.type),
+                                new XAttribute("id", SendVoice.id),
+                                new XElement(jabberClientNamespace + "body", SendVoice.body),
+                                new XElement(chatMarkersNamespace + "markable", new XAttribute("xmlns", chatMarkersNamespace)),
+                                new XElement(xmppExtrasNamespace + "extras",
+                                    new XAttribute("itemId", SendVoice.extras.itemId),
+                                    new XAttribute("creation_source", SendVoice.extras.creation_source),
+                                    new XAttribute("app_key", SendVoice.extras.app_key)),
+                                new XElement(xmppTypeNamespace + "voice",
+                                    new XAttribute("xmlns", xmppTypeNamespace),
+                                    new XAttribute("url", SendVoice.voice.url))
+                            )
+                        );
+
+                        Step = 12;
+                        // While a reconnect is running the socket is not used; the message is
+                        // reported back as failed with a session-expired reason instead of being
+                        // sent.
+                        if (!isReconnecting)
+                        {
+                            // Send only queues the frame on the websocket client, so "Sent" below
+                            // means it was handed to the socket, not that the buyer received it.
+                            client.Send(xmlDocument.ToString(SaveOptions.DisableFormatting));
+                            Log.Debug("Send to: " + To.Split("_")[0] + " - Audio");
+
+                            //Update Blast
+                            if (CampaignId > 0 && SenderAccountId > 0 && CampaignResultId > 0)
+                            {
+                                // The campaign report is awaited before the queue forward, so an
+                                // exception here leaves the message sent but never forwarded, and
+                                // Hasil stays empty.
+                                await new Api().ReportBroadcastCampaign(CampaignId, CampaignResultId, SenderAccountId, "Sent", "");
+                                Step = 13;
+                                //Send Chat
+                                RecieveFromMe objMsg = new RecieveFromMe()
+                                {
+                                    sent = new RecieveFromMeSent()
+                                    {
+                                        forwarded = new RecieveFromMeForwarded()
+                                        {
+                                            message = new ReceiveFromMeMessage()
+                                            {
+                                                body = SendVoice.body,
+                                                from = objUserLogin.id + "_olxid@olxid",
+                                                to = To.Split("_")[0] + "_olxid@olxid",
+                                                id = IdPesanOlx,
+                                                type = "chat",
+                                                extras = new RecieveFromMeExtras()
+                                                {
+                                                    itemId = To.Split("_")[1],
+                                                    creation_source = "panamera",
+                                                    app_key = "panamera"
+                                                },
+                                            }
+                                        }
+                                    }
+                                };
+
+                                Step = 14;
+                                ReceiveFromMeVoice objAudio = new ReceiveFromMeVoice()
+                                {
+                                    url = SendVoice.voice.url
+                                };
+                                objMsg.sent.forwarded.message.voice = objAudio;
+
+                                Step = 15;
+                                // The product carries only the item id taken from To; no other
+                                // listing details are filled in.
+                                PdtPdt objProduct = new PdtPdt()
+                                {
+                                    data = new PdtData()
+                                    {
+                                        id = To.Split("_")[1]
+                                    }
+                                };
+
+                                Step = 16;
+
+                                await RabbitAccount(objMsg, Account, "0", 0, false, null, objProduct);
+                            }
+                            // Hasil is set only after a send attempt on a live connection; in
+                            // every failure path the caller gets an empty SendVoice rather than
+                            // null.
+                            Hasil = SendVoice;
+                        }
+                        else
+                        {
+                            await RabbitAccountFailed(To, null, Msg, Account.Id, true, CampaignId, "Session Expired, please update your session", null);
+                        }
+                        #endregion
+                    }
+                }
+                else
+                {
+                    //Update Blast
+                    if (CampaignId > 0 && SenderAccountId > 0 && CampaignResultId > 0)
+                    {
+                        await new Api().ReportBroadcastCampaign(CampaignId, CampaignResultId, SenderAccountId, "Failed", "Sending message is failed");
+                    }
+
+                    // Content is interpolated as an object, so this logs the HttpContent type name
+                    // rather than the response body.
+                    Log.Error($"SendMessageAudio step {Step}: Code {resultUpload.StatusCode}, Content {resultUpload.Content}");
+                }
+            }
+            catch (Exception ex)
+            {
+                // Exceptions are logged and swallowed; the campaign result is not updated on this
+                // path.
+                Log.Error($"SendMessageAudio step {Step}: {ex.Message}");
+            }
+            return Hasil;
+        }
+        #endregion
+    }
+}
