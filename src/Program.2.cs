@@ -23,6 +23,7 @@ using System.Web;
 using Serilog;
 using ChatManagerShared;
 using ChatManagerShared.Models.WebsocketAgent;
+using Helpers = ChatManagerShared.Helpers;
 
 namespace ElmeMex;
 
@@ -495,6 +496,133 @@ public partial class Program
     {
       Log.Error($"RabbitAccountFailed step {Step}: {ex.Message}", "Error");
     }
+  }
+
+  /// <summary>
+  /// Sends an image to To ("{userId}_{itemId}"): the image and a PNG thumbnail of it go up to the
+  /// marketplace's image service first, then the chat message carries both urls. A campaign send
+  /// is reported and queued as SendMessageAudio does it.
+  /// </summary>
+  public static async Task<object> SendMessageImage(HttpResponseMessage resultFile, HttpClientHandler clientHandler, string To, string UrlImage, string Msg, long CampaignId = 0, long CampaignResultId = 0, long SenderAccountId = 0, string IdPesanOlx = null)
+  {
+    int Step = 0;
+    SendImage Hasil = new SendImage();
+    try
+    {
+      Step = 1;
+      HttpClient HttpClient = new HttpClient(clientHandler);
+      HttpClient.DefaultRequestHeaders.Add("X-Chat-Request-Id", "YOUR_CHAT_REQUEST_ID");
+      byte[] byteArrayFile = await resultFile.Content.ReadAsByteArrayAsync();
+      string fileName = Path.GetFileName(new Uri(UrlImage).AbsolutePath);
+
+      Step = 2;
+      // The chat shows the thumbnail until the image is opened: at most 200 px on a side.
+      using Image image = Image.Load(byteArrayFile);
+      image.Mutate(x => x.Resize(new ResizeOptions() { Mode = ResizeMode.Max, Size = new Size(200, 200) }));
+      using MemoryStream thumb = new MemoryStream();
+      image.Save(thumb, new PngEncoder());
+
+      Step = 3;
+      string urlUploadFile = OlxAddress("https://xchat.olx.co.id/service/image");
+      var resultUpload = await HttpClient.PostAsync(urlUploadFile, ImageForm(byteArrayFile, fileName, resultFile.Content.Headers.ContentType?.MediaType ?? "image/jpeg"));
+      var resultThumb = await HttpClient.PostAsync(urlUploadFile, ImageForm(thumb.ToArray(), "thumb_" + Path.ChangeExtension(fileName, ".png"), "image/png"));
+
+      Step = 4;
+      if (resultUpload.IsSuccessStatusCode && resultThumb.IsSuccessStatusCode)
+      {
+        dynamic rsUpload = JsonConvert.DeserializeObject<dynamic>(await resultUpload.Content.ReadAsStringAsync());
+        dynamic rsThumb = JsonConvert.DeserializeObject<dynamic>(await resultThumb.Content.ReadAsStringAsync());
+
+        Step = 5;
+        SendImage SendImage = new SendImage()
+        {
+          from = objUserLogin.id + "_olxid@olxid",
+          to = To.Split("_")[0] + "_olxid@olxid",
+          type = "chat",
+          id = IdPesanOlx,
+          body = @"Gambar baru diterima. Perbarui aplikasi untuk melihatnya!",
+          extras = new SendImageExtras()
+          {
+            itemId = To.Split("_")[1],
+            creation_source = "panamera",
+            app_key = "panamera"
+          },
+          image = new SendImageImage()
+          {
+            url = rsUpload.url,
+            thumb = rsThumb.url
+          }
+        };
+
+        Step = 6;
+        XNamespace jabberClientNamespace = "jabber:client";
+        XNamespace chatMarkersNamespace = "urn:xmpp:chat-markers:0";
+        XNamespace xmppExtrasNamespace = "urn:xmpp:extras";
+        XNamespace xmppTypeNamespace = "urn:xmpp:type";
+        XDocument xmlDocument = new XDocument(
+            new XElement(jabberClientNamespace + "message",
+                new XAttribute("to", SendImage.to),
+                new XAttribute("from", SendImage.from),
+                new XAttribute("type", SendImage.type),
+                new XAttribute("id", SendImage.id),
+                new XElement(jabberClientNamespace + "body", SendImage.body),
+                new XElement(chatMarkersNamespace + "markable", new XAttribute("xmlns", chatMarkersNamespace)),
+                new XElement(xmppExtrasNamespace + "extras",
+                    new XAttribute("itemId", SendImage.extras.itemId),
+                    new XAttribute("creation_source", SendImage.extras.creation_source),
+                    new XAttribute("app_key", SendImage.extras.app_key)),
+                new XElement(xmppTypeNamespace + "image",
+                    new XAttribute("xmlns", xmppTypeNamespace),
+                    new XAttribute("url", SendImage.image.url),
+                    new XAttribute("thumb", SendImage.image.thumb))
+            )
+        );
+
+        Step = 7;
+        if (!isReconnecting)
+        {
+          client.Send(xmlDocument.ToString(SaveOptions.DisableFormatting));
+          Log.Debug("Send to: " + To.Split("_")[0] + " - Image");
+
+          //Update Blast
+          if (CampaignId > 0 && SenderAccountId > 0 && CampaignResultId > 0)
+          {
+            await new Api().ReportBroadcastCampaign(CampaignId, CampaignResultId, SenderAccountId, "Sent", "");
+            Step = 8;
+            RecieveFromMe objMsg = SentFromHere(To, IdPesanOlx, SendImage.body);
+            objMsg.sent.forwarded.message.image = new ReceiveFromMeImage() { url = SendImage.image.url, thumb = SendImage.image.thumb };
+            await RabbitAccount(objMsg, Account, "0", 0, false, null, new PdtPdt() { data = new PdtData() { id = To.Split("_")[1] } });
+          }
+          Hasil = SendImage;
+        }
+        else
+        {
+          await RabbitAccountFailed(To, null, Msg, Account.Id, false, CampaignId, "Session Expired, please update your session", IdPesanOlx);
+        }
+      }
+      else
+      {
+        //Update Blast
+        if (CampaignId > 0 && SenderAccountId > 0 && CampaignResultId > 0)
+        {
+          await new Api().ReportBroadcastCampaign(CampaignId, CampaignResultId, SenderAccountId, "Failed", "Sending message is failed");
+        }
+        Log.Error($"SendMessageImage step {Step}: Code {resultUpload.StatusCode}/{resultThumb.StatusCode}");
+      }
+    }
+    catch (Exception ex)
+    {
+      Log.Error($"SendMessageImage step {Step}: {ex.Message}");
+    }
+    return Hasil;
+  }
+
+  /// <summary>The image service reads the file from the "image" form field.</summary>
+  static MultipartFormDataContent ImageForm(byte[] bytes, string fileName, string contentType)
+  {
+    var fileContent = new ByteArrayContent(bytes);
+    fileContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(contentType);
+    return new MultipartFormDataContent() { { fileContent, "image", fileName } };
   }
 
   // methods

@@ -3,7 +3,7 @@ using ChatManagerShared;
 using Websocket.Client;
 using System.Xml.Linq;
 using System.Xml.XPath;
-using ChatManagerShared.ChatM;
+using static ChatManagerShared.ChatM;
 using ChatManagerShared.LogV2;
 using Formatting = Newtonsoft.Json.Formatting;
 using Log = Serilog.Log;
@@ -11,6 +11,7 @@ using System.Net.Http.Headers;
 using Newtonsoft.Json;
 using System.Web;
 using System.Net.Http.Json;
+using ElmeMex.Models.Rabbit;
 
 namespace ElmeMex
 {
@@ -49,6 +50,204 @@ namespace ElmeMex
         static int CountPing = 2;
         //End of Handle Websocket Problem
 
+        /// <summary>
+        /// Handles one stanza from the chat. The stream-level ones drive the login: features with
+        /// SASL mechanisms log in, success restarts the stream, features with bind bind a
+        /// resource, and the bind result makes the agent ready. A SASL failure means the session
+        /// has expired. A message with content becomes an inbox item on the web queue.
+        /// </summary>
+        public static async void PesanMasuk(ResponseMessage msg, Account account)
+        {
+            int Step = 0;
+            try
+            {
+                Step = 1;
+                XElement stanza = XElement.Parse(msg.Text);
+                switch (stanza.Name.LocalName)
+                {
+                    case "features":
+                        Step = 2;
+                        if (stanza.XPathSelectElement("*[local-name()='mechanisms']") != null)
+                            Login(client);
+                        else if (stanza.XPathSelectElement("*[local-name()='bind']") != null)
+                            JabberClientResourceInit(client);
+                        break;
+                    case "success":
+                        Step = 3;
+                        Open(client);
+                        break;
+                    case "failure":
+                        Step = 4;
+                        SendChangeStatus(new ObsalinAgent() { IsReady = true, IsExpired = true });
+                        SendSessionExpired();
+                        break;
+                    case "iq":
+                        if (stanza.XPathSelectElement("*[local-name()='bind']/*[local-name()='jid']") != null)
+                        {
+                            Step = 5;
+                            JabberClientResource(client);
+                            IsExpired = false;
+                            cancellationTokenSourceping = new CancellationTokenSource();
+                            StartSendingPing(client, cancellationTokenSourceping.Token);
+                            SendChangeStatus(new ObsalinAgent() { IsReady = true, IsExpired = false });
+                        }
+                        break;
+                    case "message":
+                        Step = 6;
+                        string json = JsonConvert.SerializeXNode(stanza, Formatting.None, true);
+                        if (stanza.XPathSelectElement("*[local-name()='sent']/*[local-name()='forwarded']/*[local-name()='message']") != null)
+                        {
+                            Step = 7;
+                            RecieveFromMe objMsg = JsonConvert.DeserializeObject<RecieveFromMe>(json);
+                            ReceiveFromMeMessage mine = objMsg.sent.forwarded.message;
+                            if (HasContent(mine.body, mine.voice?.url, mine.image?.url, mine.location?.lat))
+                                await RabbitAccount(objMsg, account, "0", 0, false, await GetOlxUser(mine.to), await GetOlxProduct(mine.extras?.itemId));
+                        }
+                        else
+                        {
+                            Step = 8;
+                            RecieveFromElse message = JsonConvert.DeserializeObject<RecieveFromElse>(json);
+                            if (HasContent(message.body, message.voice?.url, message.image?.url, message.location?.lat))
+                                await RabbitContact(message, account, await GetOlxUser(message.from), await GetOlxProduct(message.extras?.itemId));
+                        }
+                        break;
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Error($"PesanMasuk step {Step}: {ex.Message}");
+            }
+        }
+
+        /// <summary>Chat markers and chat states carry none of these, and are not queued.</summary>
+        static bool HasContent(params string[] parts) => parts.Any(part => !IsNullOrEmpty(part));
+
+        /// <summary>The profile of the user whose id stands before "_" in the JID.</summary>
+        static Task<UserUser?> GetOlxUser(string jid) => GetOlx<UserUser>($"https://www.olx.co.id/api/users/{jid.Split("_")[0]}");
+
+        static async Task<PdtPdt?> GetOlxProduct(string? itemId) => itemId == null ? null : await GetOlx<PdtPdt>($"https://www.olx.co.id/api/v2/items/{itemId}");
+
+        /// <summary>
+        /// Reads one object from the marketplace's REST API with the session's token. A failed
+        /// lookup is logged and gives null, which the Rabbit methods allow.
+        /// </summary>
+        static async Task<T?> GetOlx<T>(string url) where T : class
+        {
+            try
+            {
+                using HttpClient http = new HttpClient();
+                http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", OlxSession.ct);
+                HttpResponseMessage res = await http.GetAsync(OlxAddress(url));
+                if (!res.IsSuccessStatusCode)
+                {
+                    Log.Warning("GetOlx {0}: Code {1}", url, res.StatusCode);
+                    return null;
+                }
+                return JsonConvert.DeserializeObject<T>(await res.Content.ReadAsStringAsync());
+            }
+            catch (Exception ex)
+            {
+                Log.Error($"GetOlx {url}: {ex.Message}");
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// The carbon that a message sent from here would make: RabbitAccount queues it as the
+        /// account's own message to To ("{userId}_{itemId}").
+        /// </summary>
+        static RecieveFromMe SentFromHere(string To, string IdPesanOlx, string body) => new RecieveFromMe()
+        {
+            sent = new RecieveFromMeSent()
+            {
+                forwarded = new RecieveFromMeForwarded()
+                {
+                    message = new ReceiveFromMeMessage()
+                    {
+                        body = body,
+                        from = objUserLogin.id + "_olxid@olxid",
+                        to = To.Split("_")[0] + "_olxid@olxid",
+                        id = IdPesanOlx,
+                        type = "chat",
+                        extras = new RecieveFromMeExtras() { itemId = To.Split("_")[1], creation_source = "panamera", app_key = "panamera" }
+                    }
+                }
+            }
+        };
+
+        #region Sending Text
+        public async static Task<object> SendMessageText(string To, string Msg, long CampaignId = 0, long CampaignResultId = 0, long SenderAccountId = 0, string IdPesanOlx = null)
+        {
+            int Step = 0;
+            SendText Hasil = new SendText();
+            try
+            {
+                Step = 1;
+                // To must hold "{userId}_{itemId}", as for SendMessageAudio.
+                SendText SendText = new SendText()
+                {
+                    from = objUserLogin.id + "_olxid@olxid",
+                    to = To.Split("_")[0] + "_olxid@olxid",
+                    type = "chat",
+                    id = IdPesanOlx,
+                    body = Msg,
+                    extras = new SendTextExtras()
+                    {
+                        itemId = To.Split("_")[1],
+                        creation_source = "panamera",
+                        app_key = "panamera"
+                    }
+                };
+
+                Step = 2;
+                XNamespace jabberClientNamespace = "jabber:client";
+                XNamespace chatMarkersNamespace = "urn:xmpp:chat-markers:0";
+                XNamespace xmppExtrasNamespace = "urn:xmpp:extras";
+                XNamespace xmppTypeNamespace = "urn:xmpp:type";
+                XDocument xmlDocument = new XDocument(
+                    new XElement(jabberClientNamespace + "message",
+                        new XAttribute("to", SendText.to),
+                        new XAttribute("from", SendText.from),
+                        new XAttribute("type", SendText.type),
+                        new XAttribute("id", SendText.id),
+                        new XElement(jabberClientNamespace + "body", SendText.body),
+                        new XElement(chatMarkersNamespace + "markable", new XAttribute("xmlns", chatMarkersNamespace)),
+                        new XElement(xmppExtrasNamespace + "extras",
+                            new XAttribute("itemId", SendText.extras.itemId),
+                            new XAttribute("creation_source", SendText.extras.creation_source),
+                            new XAttribute("app_key", SendText.extras.app_key)),
+                        new XElement(xmppTypeNamespace + "text", new XAttribute("xmlns", xmppTypeNamespace))
+                    )
+                );
+
+                Step = 3;
+                if (!isReconnecting)
+                {
+                    client.Send(xmlDocument.ToString(SaveOptions.DisableFormatting));
+                    Log.Debug("Send to: " + To.Split("_")[0] + " - Text");
+
+                    //Update Blast
+                    if (CampaignId > 0 && SenderAccountId > 0 && CampaignResultId > 0)
+                    {
+                        await new Api().ReportBroadcastCampaign(CampaignId, CampaignResultId, SenderAccountId, "Sent", "");
+                        Step = 4;
+                        await RabbitAccount(SentFromHere(To, IdPesanOlx, SendText.body), Account, "0", 0, false, null, new PdtPdt() { data = new PdtData() { id = To.Split("_")[1] } });
+                    }
+                    Hasil = SendText;
+                }
+                else
+                {
+                    await RabbitAccountFailed(To, null, Msg, Account.Id, true, CampaignId, "Session Expired, please update your session", IdPesanOlx);
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Error($"SendMessageText step {Step}: {ex.Message}");
+            }
+            return Hasil;
+        }
+        #endregion
+
         #region Sending Audio
         public async static Task<object> SendMessageAudio(HttpResponseMessage resultFile, HttpClientHandler clientHandler, string To, string UrlAudio, string Msg, long CampaignId = 0, long CampaignResultId = 0, long SenderAccountId = 0, string IdPesanOlx = null)
         {
@@ -86,7 +285,7 @@ namespace ElmeMex
                 formData.Add(fileContent, "voice", fileName);
 
                 Step = 6;
-                string urlUploadFile = "https://xchat.olx.co.id/service/voice";
+                string urlUploadFile = OlxAddress("https://xchat.olx.co.id/service/voice");
                 var resultUpload = await HttpClient.PostAsync(urlUploadFile, formData);
 
                 Step = 7;

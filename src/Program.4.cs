@@ -42,7 +42,6 @@ namespace ElmeMex
                     }
                     catch (Exception ex) { }
                     client = null;
-                    isReconnecting = false;
                 }
                 Log.Logger = ChatM.GetSerilogsAgent("OlxCoId", Account.Name);
                 step = 1;
@@ -106,7 +105,7 @@ namespace ElmeMex
                     return s;
                 };
                 step = 4;
-                var url = new Uri(WsUrl);
+                var url = new Uri(OlxAddress(WsUrl));
                 step = 5;
                 client = new WebsocketClient(url, factory4)
                 {
@@ -224,6 +223,66 @@ namespace ElmeMex
             }
 
         }
+        /// <summary>
+        /// Hands a reply or campaign message from the web queue to the Outbox. ToId is
+        /// "{buyer}_{item}"; Detail.Body is the text for BodyType 1, else the file JSON
+        /// {Filename, ...} that the Rabbit methods write, and a file whose extension is in
+        /// extAudio goes as voice, any other as an image. A campaign message carries its campaign
+        /// in Detail.CampaignId, its result in Detail.Id and the sending account in
+        /// Detail.ProcessBy.
+        /// </summary>
+        public static void ProcessMessage(RabbitMsg rabbitMsg)
+        {
+            int step = 0;
+            try
+            {
+                step = 1;
+                CampaignResult detail = rabbitMsg.Detail;
+                string body = detail.Body;
+                string type = "text";
+                if (detail.BodyType != 1)
+                {
+                    step = 2;
+                    body = JsonConvert.DeserializeObject<Dictionary<string, string>>(detail.Body)["Filename"];
+                    type = extAudio.Contains(Path.GetExtension(new Uri(body).AbsolutePath).ToLower()) ? "voice" : "image";
+                }
+                step = 3;
+                Outbox.AddMessage(new OlxCoIdOutboxMessage(rabbitMsg.ToId, type, body, detail.Body, detail.CampaignId, detail.Id, detail.ProcessBy, Guid.NewGuid().ToString()));
+            }
+            catch (Exception ex)
+            {
+                Log.Error($"ProcessMessage step {step}: {ex.Message}");
+            }
+        }
+
+        /// <summary>
+        /// Sends one bot answer to the buyer (to is "{buyer}_{item}"), as the Outbox sends: text as
+        /// it is, an image downloaded from its url first.
+        /// </summary>
+        public static async Task sendMessage(string to, string message, string type)
+        {
+            int step = 0;
+            try
+            {
+                if (type == "image")
+                {
+                    step = 1;
+                    var (resultFile, handler) = await OlxCoIdOutbox.Download(message);
+                    step = 2;
+                    await SendMessageImage(resultFile, handler, to, message, message, 0, 0, 0, Guid.NewGuid().ToString());
+                }
+                else
+                {
+                    step = 3;
+                    await SendMessageText(to, message, 0, 0, 0, Guid.NewGuid().ToString());
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Error($"sendMessage step {step}: {ex.Message}");
+            }
+        }
+
         /// <summary>
         /// This method is async void, so callers cannot await it. Errors are only logged. Inbox
         /// must already exist when the bot is active, or assigning botProcess throws and the error

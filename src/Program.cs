@@ -20,6 +20,18 @@ public partial class Program
     public static WebsocketClient clientAgent;
     public const string WsUrl = "wss://msg.olx.co.id/ws/chat";
 
+    /// <summary>
+    /// With OLX_HOST set (host:port), every marketplace address goes to that host over plain http
+    /// or ws, where the stand-in in stubs/Olx answers; unset, the address stays as written.
+    /// </summary>
+    public static string OlxAddress(string url)
+    {
+        string host = Environment.GetEnvironmentVariable("OLX_HOST");
+        if (string.IsNullOrEmpty(host)) return url;
+        Uri uri = new Uri(url);
+        return $"{(uri.Scheme == "wss" ? "ws" : "http")}://{host}{uri.PathAndQuery}";
+    }
+
     static async Task Main(string[] args)
     {
         // With a debugger attached, the launch arguments are rebuilt from a session file, so the
@@ -388,6 +400,15 @@ public partial class Program
                                 // Only the Account field is replaced here. ChatM.Accounts still
                                 // holds the object added at startup.
                                 Account = account;
+                            }
+                        }
+                        break;
+                    case "stop":
+                        if (msgAgent.data != null)
+                        {
+                            if (msgAgent.data.ContainsKey("account"))
+                            {
+                                Stop(JsonConvert.DeserializeObject<Account>((string)msgAgent.data["account"]));
                             }
                         }
                         break;
