@@ -129,9 +129,10 @@ namespace ElmeMex
                     }
                 });
                 step = 7;
-                // For any disconnect that was not requested by the user, recovery starts only if a
-                // message had been received since the last drop. IsConnected is cleared at once,
-                // so repeated disconnect events start a single reconnect loop.
+                // For any disconnect that was not requested by the user (a stop, or the dispose in
+                // Program.Stop), recovery starts only if a message had been received since the last
+                // drop. IsConnected is cleared at once, so repeated disconnect events start a
+                // single reconnect loop.
                 client.DisconnectionHappened.Subscribe(info =>
                 {
                     cancellationTokenSourceping.Cancel();
@@ -142,7 +143,7 @@ namespace ElmeMex
                         IsExpired = true
                     });
                     Log.Warning("\x1b[91mSocket Disconnected,\x1b[97m type: {type} {1}", info.Type, info.Exception?.Message);
-                    if (info.Type != DisconnectionType.ByUser)
+                    if (info.Type != DisconnectionType.ByUser && info.Type != DisconnectionType.Exit)
                     {
                         if (IsConnected)
                         {
