@@ -541,12 +541,6 @@ public partial class Program
           type = "chat",
           id = IdPesanOlx,
           body = @"Gambar baru diterima. Perbarui aplikasi untuk melihatnya!",
-          extras = new SendImageExtras()
-          {
-            itemId = To.Split("_")[1],
-            creation_source = "panamera",
-            app_key = "panamera"
-          },
           image = new SendImageImage()
           {
             url = rsUpload.url,
@@ -555,50 +549,14 @@ public partial class Program
         };
 
         Step = 6;
-        XNamespace jabberClientNamespace = "jabber:client";
-        XNamespace chatMarkersNamespace = "urn:xmpp:chat-markers:0";
-        XNamespace xmppExtrasNamespace = "urn:xmpp:extras";
         XNamespace xmppTypeNamespace = "urn:xmpp:type";
-        XDocument xmlDocument = new XDocument(
-            new XElement(jabberClientNamespace + "message",
-                new XAttribute("to", SendImage.to),
-                new XAttribute("from", SendImage.from),
-                new XAttribute("type", SendImage.type),
-                new XAttribute("id", SendImage.id),
-                new XElement(jabberClientNamespace + "body", SendImage.body),
-                new XElement(chatMarkersNamespace + "markable", new XAttribute("xmlns", chatMarkersNamespace)),
-                new XElement(xmppExtrasNamespace + "extras",
-                    new XAttribute("itemId", SendImage.extras.itemId),
-                    new XAttribute("creation_source", SendImage.extras.creation_source),
-                    new XAttribute("app_key", SendImage.extras.app_key)),
-                new XElement(xmppTypeNamespace + "image",
-                    new XAttribute("xmlns", xmppTypeNamespace),
-                    new XAttribute("url", SendImage.image.url),
-                    new XAttribute("thumb", SendImage.image.thumb))
-            )
-        );
-
-        Step = 7;
-        if (!isReconnecting)
-        {
-          client.Send(xmlDocument.ToString(SaveOptions.DisableFormatting));
-          Log.Debug("Send to: " + To.Split("_")[0] + " - Image");
-
-          //Update Blast
-          if (CampaignId > 0 && SenderAccountId > 0 && CampaignResultId > 0)
-          {
-            await new Api().ReportBroadcastCampaign(CampaignId, CampaignResultId, SenderAccountId, "Sent", "");
-            Step = 8;
-            RecieveFromMe objMsg = SentFromHere(To, IdPesanOlx, SendImage.body);
-            objMsg.sent.forwarded.message.image = new ReceiveFromMeImage() { url = SendImage.image.url, thumb = SendImage.image.thumb };
-            await RabbitAccount(objMsg, Account, "0", 0, false, null, new PdtPdt() { data = new PdtData() { id = To.Split("_")[1] } });
-          }
+        XElement imageElement = new XElement(xmppTypeNamespace + "image",
+            new XAttribute("xmlns", xmppTypeNamespace),
+            new XAttribute("url", SendImage.image.url),
+            new XAttribute("thumb", SendImage.image.thumb));
+        ReceiveFromMeImage sentImage = new ReceiveFromMeImage() { url = SendImage.image.url, thumb = SendImage.image.thumb };
+        if (await SendChat(To, SendImage.from, SendImage.type, SendImage.id, SendImage.body, imageElement, sentImage, Msg, CampaignId, CampaignResultId, SenderAccountId))
           Hasil = SendImage;
-        }
-        else
-        {
-          await RabbitAccountFailed(To, null, Msg, Account.Id, false, CampaignId, "Session Expired, please update your session", IdPesanOlx);
-        }
       }
       else
       {

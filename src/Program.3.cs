@@ -153,27 +153,66 @@ namespace ElmeMex
         }
 
         /// <summary>
-        /// The carbon that a message sent from here would make: RabbitAccount queues it as the
-        /// account's own message to To ("{userId}_{itemId}").
+        /// Sends a chat message to To ("{userId}_{itemId}") carrying content (the type element), as
+        /// SendMessageAudio does: a campaign send is reported Sent and queued as an Account item,
+        /// and while a reconnect runs the message comes back as a Failed item instead. Returns
+        /// whether it was handed to the socket.
         /// </summary>
-        static RecieveFromMe SentFromHere(string To, string IdPesanOlx, string body) => new RecieveFromMe()
+        static async Task<bool> SendChat(string To, string from, string type, string id, string body, XElement content, ReceiveFromMeImage image, string Msg, long CampaignId, long CampaignResultId, long SenderAccountId)
         {
-            sent = new RecieveFromMeSent()
+            string to = To.Split("_")[0] + "_olxid@olxid";
+            string itemId = To.Split("_")[1];
+            XNamespace jabberClientNamespace = "jabber:client";
+            XNamespace chatMarkersNamespace = "urn:xmpp:chat-markers:0";
+            XNamespace xmppExtrasNamespace = "urn:xmpp:extras";
+            XElement message = new XElement(jabberClientNamespace + "message",
+                new XAttribute("to", to),
+                new XAttribute("from", from),
+                new XAttribute("type", type),
+                new XAttribute("id", id),
+                new XElement(jabberClientNamespace + "body", body),
+                new XElement(chatMarkersNamespace + "markable", new XAttribute("xmlns", chatMarkersNamespace)),
+                new XElement(xmppExtrasNamespace + "extras",
+                    new XAttribute("itemId", itemId),
+                    new XAttribute("creation_source", "panamera"),
+                    new XAttribute("app_key", "panamera")),
+                content);
+
+            if (isReconnecting)
             {
-                forwarded = new RecieveFromMeForwarded()
-                {
-                    message = new ReceiveFromMeMessage()
-                    {
-                        body = body,
-                        from = objUserLogin.id + "_olxid@olxid",
-                        to = To.Split("_")[0] + "_olxid@olxid",
-                        id = IdPesanOlx,
-                        type = "chat",
-                        extras = new RecieveFromMeExtras() { itemId = To.Split("_")[1], creation_source = "panamera", app_key = "panamera" }
-                    }
-                }
+                await RabbitAccountFailed(To, null, Msg, Account.Id, image == null, CampaignId, "Session Expired, please update your session", id);
+                return false;
             }
-        };
+            client.Send(message.ToString(SaveOptions.DisableFormatting));
+            Log.Debug("Send to: " + To.Split("_")[0] + " - " + content.Name.LocalName);
+
+            //Update Blast
+            if (CampaignId > 0 && SenderAccountId > 0 && CampaignResultId > 0)
+            {
+                await new Api().ReportBroadcastCampaign(CampaignId, CampaignResultId, SenderAccountId, "Sent", "");
+                RecieveFromMe objMsg = new RecieveFromMe()
+                {
+                    sent = new RecieveFromMeSent()
+                    {
+                        forwarded = new RecieveFromMeForwarded()
+                        {
+                            message = new ReceiveFromMeMessage()
+                            {
+                                body = body,
+                                from = from,
+                                to = to,
+                                id = id,
+                                type = type,
+                                extras = new RecieveFromMeExtras() { itemId = itemId, creation_source = "panamera", app_key = "panamera" },
+                                image = image
+                            }
+                        }
+                    }
+                };
+                await RabbitAccount(objMsg, Account, "0", 0, false, null, new PdtPdt() { data = new PdtData() { id = itemId } });
+            }
+            return true;
+        }
 
         #region Sending Text
         public async static Task<object> SendMessageText(string To, string Msg, long CampaignId = 0, long CampaignResultId = 0, long SenderAccountId = 0, string IdPesanOlx = null)
@@ -190,55 +229,14 @@ namespace ElmeMex
                     to = To.Split("_")[0] + "_olxid@olxid",
                     type = "chat",
                     id = IdPesanOlx,
-                    body = Msg,
-                    extras = new SendTextExtras()
-                    {
-                        itemId = To.Split("_")[1],
-                        creation_source = "panamera",
-                        app_key = "panamera"
-                    }
+                    body = Msg
                 };
 
                 Step = 2;
-                XNamespace jabberClientNamespace = "jabber:client";
-                XNamespace chatMarkersNamespace = "urn:xmpp:chat-markers:0";
-                XNamespace xmppExtrasNamespace = "urn:xmpp:extras";
                 XNamespace xmppTypeNamespace = "urn:xmpp:type";
-                XDocument xmlDocument = new XDocument(
-                    new XElement(jabberClientNamespace + "message",
-                        new XAttribute("to", SendText.to),
-                        new XAttribute("from", SendText.from),
-                        new XAttribute("type", SendText.type),
-                        new XAttribute("id", SendText.id),
-                        new XElement(jabberClientNamespace + "body", SendText.body),
-                        new XElement(chatMarkersNamespace + "markable", new XAttribute("xmlns", chatMarkersNamespace)),
-                        new XElement(xmppExtrasNamespace + "extras",
-                            new XAttribute("itemId", SendText.extras.itemId),
-                            new XAttribute("creation_source", SendText.extras.creation_source),
-                            new XAttribute("app_key", SendText.extras.app_key)),
-                        new XElement(xmppTypeNamespace + "text", new XAttribute("xmlns", xmppTypeNamespace))
-                    )
-                );
-
-                Step = 3;
-                if (!isReconnecting)
-                {
-                    client.Send(xmlDocument.ToString(SaveOptions.DisableFormatting));
-                    Log.Debug("Send to: " + To.Split("_")[0] + " - Text");
-
-                    //Update Blast
-                    if (CampaignId > 0 && SenderAccountId > 0 && CampaignResultId > 0)
-                    {
-                        await new Api().ReportBroadcastCampaign(CampaignId, CampaignResultId, SenderAccountId, "Sent", "");
-                        Step = 4;
-                        await RabbitAccount(SentFromHere(To, IdPesanOlx, SendText.body), Account, "0", 0, false, null, new PdtPdt() { data = new PdtData() { id = To.Split("_")[1] } });
-                    }
+                XElement text = new XElement(xmppTypeNamespace + "text", new XAttribute("xmlns", xmppTypeNamespace));
+                if (await SendChat(To, SendText.from, SendText.type, SendText.id, SendText.body, text, null, Msg, CampaignId, CampaignResultId, SenderAccountId))
                     Hasil = SendText;
-                }
-                else
-                {
-                    await RabbitAccountFailed(To, null, Msg, Account.Id, true, CampaignId, "Session Expired, please update your session", IdPesanOlx);
-                }
             }
             catch (Exception ex)
             {
