@@ -1,6 +1,5 @@
 // Stand-in for the maker's shared library ChatManagerShared (not served anywhere): the settings the
 // manager hands the agent, and the session and status shapes it exchanges with it.
-using Newtonsoft.Json;
 using RabbitMQ.Client;
 using Serilog;
 
