@@ -555,7 +555,7 @@ public partial class Program
             new XAttribute("url", SendImage.image.url),
             new XAttribute("thumb", SendImage.image.thumb));
         ReceiveFromMeImage sentImage = new ReceiveFromMeImage() { url = SendImage.image.url, thumb = SendImage.image.thumb };
-        if (await SendChat(To, SendImage.from, SendImage.type, SendImage.id, SendImage.body, imageElement, sentImage, Msg, CampaignId, CampaignResultId, SenderAccountId))
+        if (await SendChat(To, SendImage.from, SendImage.to, SendImage.type, SendImage.id, SendImage.body, imageElement, sentImage, Msg, CampaignId, CampaignResultId, SenderAccountId))
           Hasil = SendImage;
       }
       else

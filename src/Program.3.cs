@@ -158,9 +158,8 @@ namespace ElmeMex
         /// and while a reconnect runs the message comes back as a Failed item instead. Returns
         /// whether it was handed to the socket.
         /// </summary>
-        static async Task<bool> SendChat(string To, string from, string type, string id, string body, XElement content, ReceiveFromMeImage image, string Msg, long CampaignId, long CampaignResultId, long SenderAccountId)
+        static async Task<bool> SendChat(string To, string from, string to, string type, string id, string body, XElement content, ReceiveFromMeImage image, string Msg, long CampaignId, long CampaignResultId, long SenderAccountId)
         {
-            string to = To.Split("_")[0] + "_olxid@olxid";
             string itemId = To.Split("_")[1];
             XNamespace jabberClientNamespace = "jabber:client";
             XNamespace chatMarkersNamespace = "urn:xmpp:chat-markers:0";
@@ -235,7 +234,7 @@ namespace ElmeMex
                 Step = 2;
                 XNamespace xmppTypeNamespace = "urn:xmpp:type";
                 XElement text = new XElement(xmppTypeNamespace + "text", new XAttribute("xmlns", xmppTypeNamespace));
-                if (await SendChat(To, SendText.from, SendText.type, SendText.id, SendText.body, text, null, Msg, CampaignId, CampaignResultId, SenderAccountId))
+                if (await SendChat(To, SendText.from, SendText.to, SendText.type, SendText.id, SendText.body, text, null, Msg, CampaignId, CampaignResultId, SenderAccountId))
                     Hasil = SendText;
             }
             catch (Exception ex)
