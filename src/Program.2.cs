@@ -61,8 +61,8 @@ public partial class Program
       Campaign Data = new Campaign();
       CampaignResult Detail = new CampaignResult();
       CampaignContact Contact = new CampaignContact();
-      // A failure while filling the model is only logged. Publishing still happens at the end, so
-      // a half-filled item can reach the queue.
+      // A failure while filling the model is logged and nothing is published, so no half-filled
+      // item reaches the queue.
       try
       {
         // LstQueue
@@ -103,9 +103,8 @@ public partial class Program
 
           List<string> lokasi = new List<string>();
           // Only the first location is used, and its tree entries are joined in order, e.g.
-          // ["Jakarta", "Selatan"] gives "Jakarta, Selatan". An empty locations list throws here
-          // and is caught below.
-          foreach (PdtTreeItem loc in objProduct.metadata.locations[0].tree)
+          // ["Jakarta", "Selatan"] gives "Jakarta, Selatan". A listing with no location gives "".
+          foreach (PdtTreeItem loc in objProduct.metadata.locations.FirstOrDefault()?.tree ?? new List<PdtTreeItem>())
           {
             lokasi.Add(loc.name);
           }
@@ -214,9 +213,9 @@ public partial class Program
       }
       catch (Exception ex)
       {
-        // This is logged with the current step so the failing section can be found. Execution then
-        // continues on to publish.
+        // This is logged with the current step so the failing section can be found.
         Log.Error($"RabbitAccount step {Step}: {ex.Message}");
+        return;
       }
       Step = 99;
 
@@ -354,7 +353,7 @@ public partial class Program
         Log.Error($"RabbitAccountCRM step {Step}: {ex.Message}");
       }
       Step = 99;
-      // Unlike the other two publishers, this one skips publishing when building the model failed.
+      // As in the other publishers, nothing is published when building the model failed.
       if(LolosTryCatch)
         rabbitMQAgentBroadcast.BasicPublish("", "" + ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, null, Newtonsoft.Json.JsonConvert.SerializeObject(LstQueue));
     }
@@ -375,9 +374,8 @@ public partial class Program
     try
     {
       Step = 1;
-      // Each call opens a new connection and channel and overwrites the shared ChatM._connection
-      // and ChatM._channel. Whatever those fields held before is replaced without being closed
-      // here.
+      // The connection and channel are opened on the first call and kept in ChatM._connection and
+      // ChatM._channel for the later ones.
       global::RabbitMQ.Client.ConnectionFactory factory = new global::RabbitMQ.Client.ConnectionFactory()
       {
         HostName = ChatM.Cfg.Rabbit_HostName,
@@ -388,9 +386,9 @@ public partial class Program
         AutomaticRecoveryEnabled = true
       };
       Step = 2;
-      ChatM._connection = factory.CreateConnection();
+      ChatM._connection ??= factory.CreateConnection();
       Step = 3;
-      ChatM._channel = ChatM._connection.CreateModel();
+      ChatM._channel ??= ChatM._connection.CreateModel();
       Step = 4;
       Dictionary<string, object> argm = new Dictionary<string, object>();
       argm.Add("x-message-ttl", ChatM.RabbitExpired);
@@ -488,6 +486,7 @@ public partial class Program
       catch (Exception ex)
       {
         Log.Error($"RabbitAccountFailed step {Step}: {ex.Message}", "Error");
+        return;
       }
       Step = 99;
       rabbitMQAgentBroadcast.BasicPublish("", "" + ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, null, Newtonsoft.Json.JsonConvert.SerializeObject(LstQueue));
@@ -506,7 +505,7 @@ public partial class Program
   public static async Task<object> SendMessageImage(HttpResponseMessage resultFile, HttpClientHandler clientHandler, string To, string UrlImage, string Msg, long CampaignId = 0, long CampaignResultId = 0, long SenderAccountId = 0, string IdPesanOlx = null)
   {
     int Step = 0;
-    SendImage Hasil = new SendImage();
+    SendImage Hasil = null;
     try
     {
       Step = 1;
@@ -539,7 +538,7 @@ public partial class Program
           from = objUserLogin.id + "_olxid@olxid",
           to = To.Split("_")[0] + "_olxid@olxid",
           type = "chat",
-          id = IdPesanOlx,
+          id = IdPesanOlx ?? Guid.NewGuid().ToString(),
           body = @"Gambar baru diterima. Perbarui aplikasi untuk melihatnya!",
           image = new SendImageImage()
           {
@@ -570,6 +569,8 @@ public partial class Program
     }
     catch (Exception ex)
     {
+      if (CampaignId > 0 && SenderAccountId > 0 && CampaignResultId > 0)
+        await new Api().ReportBroadcastCampaign(CampaignId, CampaignResultId, SenderAccountId, "Failed", "Sending message is failed");
       Log.Error($"SendMessageImage step {Step}: {ex.Message}");
     }
     return Hasil;
@@ -666,7 +667,7 @@ public partial class Program
             }
             catch (Exception ex)
             {
-
+              Log.Error("ReconnectWebsocketClient Step = {0}, {1}", Step, ex.Message);
             }
           }
           Step = 3;

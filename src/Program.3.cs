@@ -217,7 +217,7 @@ namespace ElmeMex
         public async static Task<object> SendMessageText(string To, string Msg, long CampaignId = 0, long CampaignResultId = 0, long SenderAccountId = 0, string IdPesanOlx = null)
         {
             int Step = 0;
-            SendText Hasil = new SendText();
+            SendText Hasil = null;
             try
             {
                 Step = 1;
@@ -227,7 +227,7 @@ namespace ElmeMex
                     from = objUserLogin.id + "_olxid@olxid",
                     to = To.Split("_")[0] + "_olxid@olxid",
                     type = "chat",
-                    id = IdPesanOlx,
+                    id = IdPesanOlx ?? Guid.NewGuid().ToString(),
                     body = Msg
                 };
 
@@ -239,6 +239,8 @@ namespace ElmeMex
             }
             catch (Exception ex)
             {
+                if (CampaignId > 0 && SenderAccountId > 0 && CampaignResultId > 0)
+                    await new Api().ReportBroadcastCampaign(CampaignId, CampaignResultId, SenderAccountId, "Failed", "Sending message is failed");
                 Log.Error($"SendMessageText step {Step}: {ex.Message}");
             }
             return Hasil;
@@ -251,7 +253,7 @@ namespace ElmeMex
             // Step records the last stage reached, so the log line in either error path shows
             // where the upload or send stopped.
             int Step = 0;
-            SendVoice Hasil = new SendVoice();
+            SendVoice Hasil = null;
             try
             {
                 #region first upload to panamera service
@@ -309,7 +311,7 @@ namespace ElmeMex
                             from = objUserLogin.id + "_olxid@olxid",
                             to = To.Split("_")[0] + "_olxid@olxid",
                             type = "chat",
-                            id = IdPesanOlx,
+                            id = IdPesanOlx ?? Guid.NewGuid().ToString(),
                             body = @"Pesan suara baru diterima. Perbarui aplikasi untuk mendengarkan!",
                             extras = new SendVoiceExtras()
                             {
@@ -366,7 +368,7 @@ namespace ElmeMex
                             {
                                 // The campaign report is awaited before the queue forward, so an
                                 // exception here leaves the message sent but never forwarded, and
-                                // Hasil stays empty.
+                                // Hasil stays null.
                                 await new Api().ReportBroadcastCampaign(CampaignId, CampaignResultId, SenderAccountId, "Sent", "");
                                 Step = 13;
                                 //Send Chat
@@ -381,7 +383,7 @@ namespace ElmeMex
                                                 body = SendVoice.body,
                                                 from = objUserLogin.id + "_olxid@olxid",
                                                 to = To.Split("_")[0] + "_olxid@olxid",
-                                                id = IdPesanOlx,
+                                                id = SendVoice.id,
                                                 type = "chat",
                                                 extras = new RecieveFromMeExtras()
                                                 {
@@ -417,8 +419,7 @@ namespace ElmeMex
                                 await RabbitAccount(objMsg, Account, "0", 0, false, null, objProduct);
                             }
                             // Hasil is set only after a send attempt on a live connection; in
-                            // every failure path the caller gets an empty SendVoice rather than
-                            // null.
+                            // every failure path the caller gets null.
                             Hasil = SendVoice;
                         }
                         else
@@ -436,15 +437,14 @@ namespace ElmeMex
                         await new Api().ReportBroadcastCampaign(CampaignId, CampaignResultId, SenderAccountId, "Failed", "Sending message is failed");
                     }
 
-                    // Content is interpolated as an object, so this logs the HttpContent type name
-                    // rather than the response body.
-                    Log.Error($"SendMessageAudio step {Step}: Code {resultUpload.StatusCode}, Content {resultUpload.Content}");
+                    Log.Error($"SendMessageAudio step {Step}: Code {resultUpload.StatusCode}, Content {await resultUpload.Content.ReadAsStringAsync()}");
                 }
             }
             catch (Exception ex)
             {
-                // Exceptions are logged and swallowed; the campaign result is not updated on this
-                // path.
+                // Exceptions are logged and swallowed; a campaign result is reported failed.
+                if (CampaignId > 0 && SenderAccountId > 0 && CampaignResultId > 0)
+                    await new Api().ReportBroadcastCampaign(CampaignId, CampaignResultId, SenderAccountId, "Failed", "Sending message is failed");
                 Log.Error($"SendMessageAudio step {Step}: {ex.Message}");
             }
             return Hasil;

@@ -75,8 +75,8 @@ namespace ElmeMex
                 Log.Debug("|=======================|");
                 if (Account.BotActive == 1)
                 {
-                    // The bot is set up only once per process here. Later changes to the bot go
-                    // through UpdateBot.
+                    // The bot is set up once per process here, and again at the next start if its
+                    // setup failed. Later changes to the bot go through UpdateBot.
                     if (Bot2 == null)
                     {
                         Log.Debug("Init bot...");
@@ -85,7 +85,11 @@ namespace ElmeMex
                         Bot2 = Bot;
                         Inbox.botProcess = Bot2.BotProcess;
                         if (res4.IsError)
+                        {
                             Log.Error(res4.ErrMsg);
+                            Bot = null;
+                            Bot2 = null;
+                        }
                         else
                             Log.Debug(res4.Output);
                     }
@@ -304,7 +308,11 @@ namespace ElmeMex
                     Bot2 = Bot;
                     Inbox.botProcess = Bot2.BotProcess;
                     if (res4.IsError)
+                    {
                         Log.Error("{0}", res4.ErrMsg);
+                        Bot = null;
+                        Bot2 = null;
+                    }
                     else
                         Log.Debug("{0}", res4.Output);
                 }

@@ -521,9 +521,8 @@ public partial class Program
                     // Lokasi
                     var lokasi = new List<string>();
                     // Only the first location tree is used. Its node names are joined from outer
-                    // to inner, for example "A, B, C". An empty locations list throws, and the
-                    // record is still published with only part of its fields filled.
-                    foreach (var loc in objProduct.metadata.locations[0].tree)
+                    // to inner, for example "A, B, C". A listing with no location gives "".
+                    foreach (var loc in objProduct.metadata.locations.FirstOrDefault()?.tree ?? new List<PdtTreeItem>())
                     {
                         lokasi.Add(loc.name);
                     }
@@ -621,6 +620,7 @@ public partial class Program
             catch (Exception ex)
             {
                 Log.Error($"RabbitContact step {Step}: {ex.Message}");
+                return;
             }
 
             Step = 98;

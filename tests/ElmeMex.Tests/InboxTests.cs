@@ -72,6 +72,20 @@ public class InboxTests(Stands stands)
     }
 
     [Fact]
+    public async Task ListingWithoutLocation_StillGivesWholeContactAndAccountItems()
+    {
+        using Proc agent = await stands.ReadyAgent(Stands.Account(35), "1001", "ct-seller-1001");
+        await stands.Chat.Inject("2002", Msg("1001", "n1", "<body>Sepeda masih ada?</body>", "556"));
+        await stands.Chat.Inject("1001", Msg("2002", "n2", "<body>Masih</body>", "556"));
+
+        JObject contact = await Item(35, "n1"), account = await Item(35, "n2");
+        Assert.Equal(("Contact", "2002_556", "Sepeda masih ada?"), ((string)contact["Cmd"], (string)contact["SenderId"], (string)contact["Detail"]["Body"]));
+        Assert.Equal(("Account", "2002_556", "Masih"), ((string)account["Cmd"], (string)account["ToId"], (string)account["Detail"]["Body"]));
+        Assert.Equal("", (string)JObject.Parse((string)contact["Data"]["Tags"])["location"]);
+        Assert.DoesNotContain(stands.Items(35), i => (long)i["Id"] == 0);
+    }
+
+    [Fact]
     public async Task UnknownListing_LeavesIdsAndNameWithoutIt()
     {
         using Proc agent = await stands.ReadyAgent(Stands.Account(34), "1001", "ct-seller-1001");

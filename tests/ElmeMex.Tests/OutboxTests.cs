@@ -17,6 +17,15 @@ public class OutboxTests(Stands stands)
             message = JsonConvert.SerializeObject(new { ToId = toId, Data = new { }, Detail = new { BodyType = bodyType, Body = body, CampaignId = campaignId, Id = resultId, ProcessBy = sender } })
         });
 
+    /// <summary>The broker's open connections: a Failed item opens one, and the later ones reuse it.</summary>
+    static int BrokerConnections()
+    {
+        using var ctl = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("rabbitmqctl", "-q --no-table-headers list_connections pid") { RedirectStandardOutput = true });
+        string output = ctl.StandardOutput.ReadToEnd();
+        ctl.WaitForExit();
+        return output.Split('\n', StringSplitOptions.RemoveEmptyEntries).Length;
+    }
+
     static string File(string url) => JsonConvert.SerializeObject(new { Filename = url, OriginalName = "", FileSize = "" });
 
     async Task<string> ReceivedBy(string buyer, string contains)
@@ -85,8 +94,11 @@ public class OutboxTests(Stands stands)
         using Proc agent = await stands.ReadyAgent(Stands.Account(45), "1001", "ct-seller-1001", chat: chat);
         chat.Stop();
         await Proc.Until(() => stands.Statuses(45).Contains("expired"), 20, "expired");
+        int connections = BrokerConnections();
         await Push(45, "4005_555", 1, "tidak terkirim");
-        await Proc.Until(() => stands.Items(45).Any(i => (string)i["Source"] == "Failed" && (string)i["Detail"]["Body"] == "tidak terkirim"), 30, "the Failed item");
+        await Push(45, "4005_555", 1, "juga tidak");
+        await Proc.Until(() => stands.Items(45).Count(i => (string)i["Source"] == "Failed" && ((string)i["Detail"]["Body"]).Contains("tidak")) == 2, 30, "the Failed items");
+        Assert.Equal(connections + 1, BrokerConnections());
 
         await chat.Start();
         await Proc.Until(() => stands.Statuses(45).Last() == "ready", 60, "ready again");
