@@ -98,7 +98,7 @@ namespace ElmeMex
                         if (stanza.XPathSelectElement("*[local-name()='sent']/*[local-name()='forwarded']/*[local-name()='message']") != null)
                         {
                             Step = 7;
-                            RecieveFromMe objMsg = JsonConvert.DeserializeObject<RecieveFromMe>(json);
+                            ReceiveFromMe objMsg = JsonConvert.DeserializeObject<ReceiveFromMe>(json);
                             ReceiveFromMeMessage mine = objMsg.sent.forwarded.message;
                             if (HasContent(mine.body, mine.voice?.url, mine.image?.url, mine.location?.lat))
                                 await RabbitAccount(objMsg, account, "0", 0, false, await GetOlxUser(mine.to), await GetOlxProduct(mine.extras?.itemId));
@@ -106,7 +106,7 @@ namespace ElmeMex
                         else
                         {
                             Step = 8;
-                            RecieveFromElse message = JsonConvert.DeserializeObject<RecieveFromElse>(json);
+                            ReceiveFromElse message = JsonConvert.DeserializeObject<ReceiveFromElse>(json);
                             if (HasContent(message.body, message.voice?.url, message.image?.url, message.location?.lat))
                                 await RabbitContact(message, account, await GetOlxUser(message.from), await GetOlxProduct(message.extras?.itemId));
                         }
@@ -189,11 +189,11 @@ namespace ElmeMex
             if (CampaignId > 0 && SenderAccountId > 0 && CampaignResultId > 0)
             {
                 await new Api().ReportBroadcastCampaign(CampaignId, CampaignResultId, SenderAccountId, "Sent", "");
-                RecieveFromMe objMsg = new RecieveFromMe()
+                ReceiveFromMe objMsg = new ReceiveFromMe()
                 {
-                    sent = new RecieveFromMeSent()
+                    sent = new ReceiveFromMeSent()
                     {
-                        forwarded = new RecieveFromMeForwarded()
+                        forwarded = new ReceiveFromMeForwarded()
                         {
                             message = new ReceiveFromMeMessage()
                             {
@@ -202,7 +202,7 @@ namespace ElmeMex
                                 to = to,
                                 id = id,
                                 type = type,
-                                extras = new RecieveFromMeExtras() { itemId = itemId, creation_source = "panamera", app_key = "panamera" },
+                                extras = new ReceiveFromMeExtras() { itemId = itemId, creation_source = "panamera", app_key = "panamera" },
                                 image = image
                             }
                         }
@@ -372,11 +372,11 @@ namespace ElmeMex
                                 await new Api().ReportBroadcastCampaign(CampaignId, CampaignResultId, SenderAccountId, "Sent", "");
                                 Step = 13;
                                 //Send Chat
-                                RecieveFromMe objMsg = new RecieveFromMe()
+                                ReceiveFromMe objMsg = new ReceiveFromMe()
                                 {
-                                    sent = new RecieveFromMeSent()
+                                    sent = new ReceiveFromMeSent()
                                     {
-                                        forwarded = new RecieveFromMeForwarded()
+                                        forwarded = new ReceiveFromMeForwarded()
                                         {
                                             message = new ReceiveFromMeMessage()
                                             {
@@ -385,7 +385,7 @@ namespace ElmeMex
                                                 to = To.Split("_")[0] + "_olxid@olxid",
                                                 id = SendVoice.id,
                                                 type = "chat",
-                                                extras = new RecieveFromMeExtras()
+                                                extras = new ReceiveFromMeExtras()
                                                 {
                                                     itemId = To.Split("_")[1],
                                                     creation_source = "panamera",

@@ -5,7 +5,7 @@ using Newtonsoft.Json;
 namespace ElmeMex
 {
     /// FROM ME
-    public class RecieveFromMe
+    public class ReceiveFromMe
     {
         [JsonProperty("@xmlns")]
         public string xmlns { get; set; }
@@ -23,17 +23,17 @@ namespace ElmeMex
         /// Null when the stanza is not a sent carbon; callers must check each level before reaching
         /// message.
         /// </summary>
-        public RecieveFromMeSent sent { get; set; }
+        public ReceiveFromMeSent sent { get; set; }
     }
 
-    public class RecieveFromMeSent
+    public class ReceiveFromMeSent
     {
         [JsonProperty("@xmlns")]
         public string xmlns { get; set; }
-        public RecieveFromMeForwarded forwarded { get; set; }
+        public ReceiveFromMeForwarded forwarded { get; set; }
     }
 
-    public class RecieveFromMeForwarded
+    public class ReceiveFromMeForwarded
     {
         [JsonProperty("@xmlns")]
         public string xmlns { get; set; }
@@ -64,9 +64,9 @@ namespace ElmeMex
 
         [JsonProperty("@xmlns")]
         public string xmlns { get; set; }
-        public RecieveFromMeMarkable markable { get; set; }
-        public RecieveFromMeExtras extras { get; set; }
-        public RecieveFromMeText text { get; set; }
+        public ReceiveFromMeMarkable markable { get; set; }
+        public ReceiveFromMeExtras extras { get; set; }
+        public ReceiveFromMeText text { get; set; }
         public ReceiveFromMeVoice voice { get; set; }
         public ReceiveFromMeImage image { get; set; }
         public ReceiveFromMeLocation location { get; set; }
@@ -116,13 +116,13 @@ namespace ElmeMex
     /// Only the namespace is captured, so the presence of this object (non-null) is the only signal
     /// it carries.
     /// </summary>
-    public class RecieveFromMeMarkable
+    public class ReceiveFromMeMarkable
     {
         [JsonProperty("@xmlns")]
         public string xmlns { get; set; }
     }
 
-    public class RecieveFromMeExtras
+    public class ReceiveFromMeExtras
     {
         [JsonProperty("@xmlns")]
         public string xmlns { get; set; }
@@ -151,7 +151,7 @@ namespace ElmeMex
     /// <summary>
     /// Presence marker only; the message text itself is in body.
     /// </summary>
-    public class RecieveFromMeText
+    public class ReceiveFromMeText
     {
         [JsonProperty("@xmlns")]
         public string xmlns { get; set; }
@@ -159,7 +159,7 @@ namespace ElmeMex
     }
 
     /// FROM Else
-    public class RecieveFromElse
+    public class ReceiveFromElse
     {
         [JsonProperty("@xmlns")]
         public string xmlns { get; set; }
@@ -179,8 +179,8 @@ namespace ElmeMex
         [JsonProperty("@id")]
         public string id { get; set; }
         public ReceiveFromElseMarkable markable { get; set; }
-        public RecieveFromElseExtras extras { get; set; }
-        public RecieveFromElseText text { get; set; }
+        public ReceiveFromElseExtras extras { get; set; }
+        public ReceiveFromElseText text { get; set; }
         public ReceiveFromElseVoice voice { get; set; }
         public ReceiveFromElseImage image { get; set; }
         public ReceiveFromElseLocation location { get; set; }
@@ -255,7 +255,7 @@ namespace ElmeMex
         public string xmlns { get; set; }
     }
 
-    public class RecieveFromElseExtras
+    public class ReceiveFromElseExtras
     {
         [JsonProperty("@xmlns")]
         public string xmlns { get; set; }
@@ -289,7 +289,7 @@ namespace ElmeMex
         public string app_key { get; set; }
     }
 
-    public class RecieveFromElseText
+    public class ReceiveFromElseText
     {
         [JsonProperty("@xmlns")]
         public string xmlns { get; set; }
