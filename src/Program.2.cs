@@ -34,7 +34,7 @@ public partial class Program
   /// web queue for this Rabbit domain. Every failure is logged and swallowed, so callers never see
   /// an exception from here.
   /// </summary>
-  public static async Task RabbitAccount(ReceiveFromMe? message, Account account, string AgentId = "0", long msgId = 0, bool dariCRM = false, UserUser? objUser = null, PdtPdt? objProduct = null)
+  public static async Task RabbitAccount(ReceiveFromMe? message, Account account, string AgentId = "0", long msgId = 0, bool dariCRM = false, UserResponse? objUser = null, PdtResponse? objProduct = null)
   {
     int Step = 0;
     try

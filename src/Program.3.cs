@@ -123,9 +123,9 @@ namespace ElmeMex
         static bool HasContent(params string[] parts) => parts.Any(part => !IsNullOrEmpty(part));
 
         /// <summary>The profile of the user whose id stands before "_" in the JID.</summary>
-        static Task<UserUser?> GetOlxUser(string jid) => GetOlx<UserUser>($"https://www.olx.co.id/api/users/{jid.Split("_")[0]}");
+        static Task<UserResponse?> GetOlxUser(string jid) => GetOlx<UserResponse>($"https://www.olx.co.id/api/users/{jid.Split("_")[0]}");
 
-        static async Task<PdtPdt?> GetOlxProduct(string? itemId) => itemId == null ? null : await GetOlx<PdtPdt>($"https://www.olx.co.id/api/v2/items/{itemId}");
+        static async Task<PdtResponse?> GetOlxProduct(string? itemId) => itemId == null ? null : await GetOlx<PdtResponse>($"https://www.olx.co.id/api/v2/items/{itemId}");
 
         /// <summary>
         /// Reads one object from the marketplace's REST API with the session's token. A failed
@@ -208,7 +208,7 @@ namespace ElmeMex
                         }
                     }
                 };
-                await RabbitAccount(objMsg, Account, "0", 0, false, null, new PdtPdt() { data = new PdtData() { id = itemId } });
+                await RabbitAccount(objMsg, Account, "0", 0, false, null, new PdtResponse() { data = new PdtData() { id = itemId } });
             }
             return true;
         }
@@ -406,7 +406,7 @@ namespace ElmeMex
                                 Step = 15;
                                 // The product carries only the item id taken from To; no other
                                 // listing details are filled in.
-                                PdtPdt objProduct = new PdtPdt()
+                                PdtResponse objProduct = new PdtResponse()
                                 {
                                     data = new PdtData()
                                     {

@@ -473,7 +473,7 @@ public partial class Program
         }
     }
 
-    public static async Task RabbitContact(ReceiveFromElse message, Account account, UserUser? objUser = null, PdtPdt? objProduct = null)
+    public static async Task RabbitContact(ReceiveFromElse message, Account account, UserResponse? objUser = null, PdtResponse? objProduct = null)
     {
         int Step = 0;
         try

@@ -90,7 +90,7 @@ namespace ElmeMex
         public string subregion_id { get; set; }
     }
 
-    public class PdtPdt
+    public class PdtResponse
     {
         public PdtData data { get; set; }
         public PdtMetadata metadata { get; set; }

@@ -83,7 +83,7 @@ namespace ElmeMex
     /// <summary>
     /// Top-level response: data holds the profile and metadata holds additional response fields.
     /// </summary>
-    public class UserUser
+    public class UserResponse
     {
         public UserData data { get; set; }
         public UserMetadata metadata { get; set; }
