@@ -616,7 +616,7 @@ public partial class Program
     {
       CountReconnected = 0;
       IsRunningReconnect = false;
-      cancellationTokenSourceReconnnect.Cancel();
+      cancellationTokenSourceReconnect.Cancel();
     }
     catch (Exception)
     {

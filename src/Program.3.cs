@@ -45,8 +45,8 @@ namespace ElmeMex
         static int CountReconnected = 0;
         static bool IsRunningReconnect = false;
         static Boolean IsConnected = true;
-        static CancellationTokenSource cancellationTokenSourceReconnnect = new CancellationTokenSource();
-        static CancellationTokenSource cancellationTokenSourceping = new CancellationTokenSource();
+        static CancellationTokenSource cancellationTokenSourceReconnect = new CancellationTokenSource();
+        static CancellationTokenSource cancellationTokenSourcePing = new CancellationTokenSource();
         static int CountPing = 2;
         //End of Handle Websocket Problem
 
@@ -87,8 +87,8 @@ namespace ElmeMex
                             Step = 5;
                             JabberClientResource(client);
                             IsExpired = false;
-                            cancellationTokenSourceping = new CancellationTokenSource();
-                            StartSendingPing(client, cancellationTokenSourceping.Token);
+                            cancellationTokenSourcePing = new CancellationTokenSource();
+                            StartSendingPing(client, cancellationTokenSourcePing.Token);
                             SendChangeStatus(new ObsalinAgent() { IsReady = true, IsExpired = false });
                         }
                         break;

@@ -139,7 +139,7 @@ namespace ElmeMex
                 // single reconnect loop.
                 client.DisconnectionHappened.Subscribe(info =>
                 {
-                    cancellationTokenSourceping.Cancel();
+                    cancellationTokenSourcePing.Cancel();
                     CountPing = 2;
                     SendChangeStatus(new ChatM.ObsalinAgent()
                     {
@@ -157,8 +157,8 @@ namespace ElmeMex
                             // Any running reconnect loop is cancelled before a new token source is
                             // made, so at most one loop runs at a time.
                             StopReconnectWebsocketClient();
-                            cancellationTokenSourceReconnnect = new CancellationTokenSource();
-                            ReconnectWebsocketClient(cancellationTokenSourceReconnnect.Token);
+                            cancellationTokenSourceReconnect = new CancellationTokenSource();
+                            ReconnectWebsocketClient(cancellationTokenSourceReconnect.Token);
                             // Expiry emails are throttled to one per six hours. For example, a
                             // drop at 08:00 sends an email, another drop at 13:00 sends none, and
                             // a drop at 14:01 sends the next one. The first drop after start
@@ -213,8 +213,8 @@ namespace ElmeMex
                         IsConnected = false;
                         Log.Error("Cant Start Websocket {0}", ex.Message);
                         StopReconnectWebsocketClient();
-                        cancellationTokenSourceReconnnect = new CancellationTokenSource();
-                        ReconnectWebsocketClient(cancellationTokenSourceReconnnect.Token);
+                        cancellationTokenSourceReconnect = new CancellationTokenSource();
+                        ReconnectWebsocketClient(cancellationTokenSourceReconnect.Token);
                     }
                 }
                 step = 10;
