@@ -509,8 +509,8 @@ public partial class Program
     try
     {
       Step = 1;
-      HttpClient HttpClient = new HttpClient(clientHandler);
-      HttpClient.DefaultRequestHeaders.Add("X-Chat-Request-Id", "YOUR_CHAT_REQUEST_ID");
+      HttpClient httpClient = new HttpClient(clientHandler);
+      httpClient.DefaultRequestHeaders.Add("X-Chat-Request-Id", "YOUR_CHAT_REQUEST_ID");
       byte[] byteArrayFile = await resultFile.Content.ReadAsByteArrayAsync();
       string fileName = Path.GetFileName(new Uri(UrlImage).AbsolutePath);
 
@@ -523,8 +523,8 @@ public partial class Program
 
       Step = 3;
       string urlUploadFile = OlxAddress("https://xchat.olx.co.id/service/image");
-      var resultUpload = await HttpClient.PostAsync(urlUploadFile, ImageForm(byteArrayFile, fileName, resultFile.Content.Headers.ContentType?.MediaType ?? "image/jpeg"));
-      var resultThumb = await HttpClient.PostAsync(urlUploadFile, ImageForm(thumb.ToArray(), "thumb_" + Path.ChangeExtension(fileName, ".png"), "image/png"));
+      var resultUpload = await httpClient.PostAsync(urlUploadFile, ImageForm(byteArrayFile, fileName, resultFile.Content.Headers.ContentType?.MediaType ?? "image/jpeg"));
+      var resultThumb = await httpClient.PostAsync(urlUploadFile, ImageForm(thumb.ToArray(), "thumb_" + Path.ChangeExtension(fileName, ".png"), "image/png"));
 
       Step = 4;
       if (resultUpload.IsSuccessStatusCode && resultThumb.IsSuccessStatusCode)
@@ -700,13 +700,13 @@ public partial class Program
       {
         Log.Warning("Session Expired");
 
-        MessageAgent initMsg = new MessageAgent()
+        MessageAgent expiredMsg = new MessageAgent()
         {
           accountId = Account.Id,
           cmd = "SessionExpired",
           data = new Dictionary<string, object>() { { "Account", JsonConvert.SerializeObject(Account) } }
         };
-        clientAgent.Send(JsonConvert.SerializeObject(initMsg));
+        clientAgent.Send(JsonConvert.SerializeObject(expiredMsg));
         await Task.Delay(TimeSpan.FromMinutes(5));
       }
     }

@@ -261,8 +261,8 @@ namespace ElmeMex
                 // A new HttpClient is built on the caller's handler for every call and is never
                 // disposed; the handler carries the session cookies and certificate settings the
                 // upload needs.
-                HttpClient HttpClient = new HttpClient(clientHandler);
-                HttpClient.DefaultRequestHeaders.Add("X-Chat-Request-Id", "YOUR_CHAT_REQUEST_ID");
+                HttpClient httpClient = new HttpClient(clientHandler);
+                httpClient.DefaultRequestHeaders.Add("X-Chat-Request-Id", "YOUR_CHAT_REQUEST_ID");
                 Step = 2;
                 var formData = new MultipartFormDataContent();
                 var byteArrayFile = await resultFile.Content.ReadAsByteArrayAsync();
@@ -285,7 +285,7 @@ namespace ElmeMex
 
                 Step = 6;
                 string urlUploadFile = OlxAddress("https://xchat.olx.co.id/service/voice");
-                var resultUpload = await HttpClient.PostAsync(urlUploadFile, formData);
+                var resultUpload = await httpClient.PostAsync(urlUploadFile, formData);
 
                 Step = 7;
                 if (resultUpload.IsSuccessStatusCode)

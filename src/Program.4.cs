@@ -81,23 +81,23 @@ namespace ElmeMex
                     {
                         Log.Debug("Init bot...");
                         Bot = new Chatbot(Account.BotName, Account.BotEngine, Account.BotEndpoint, Account.BotChannel, Account.BotUsername, Account.BotPassword, Account.BotOptions, Account.Channel);
-                        var res4 = await Bot.BotInit();
+                        var botInit = await Bot.BotInit();
                         Bot2 = Bot;
                         Inbox.botProcess = Bot2.BotProcess;
-                        if (res4.IsError)
+                        if (botInit.IsError)
                         {
-                            Log.Error(res4.ErrMsg);
+                            Log.Error(botInit.ErrMsg);
                             Bot = null;
                             Bot2 = null;
                         }
                         else
-                            Log.Debug(res4.Output);
+                            Log.Debug(botInit.Output);
                     }
                 }
                 #region run webface
                 step = 3;
                 var logger = factory.CreateLogger<WebsocketClient>();
-                Func<ClientWebSocket> factory4 = () =>
+                Func<ClientWebSocket> socketFactory = () =>
                 {
                     var s = new ClientWebSocket()
                     {
@@ -111,7 +111,7 @@ namespace ElmeMex
                 step = 4;
                 var url = new Uri(OlxAddress(WsUrl));
                 step = 5;
-                client = new WebsocketClient(url, factory4)
+                client = new WebsocketClient(url, socketFactory)
                 {
                     Name = "",
                     IsReconnectionEnabled = false,
@@ -304,17 +304,17 @@ namespace ElmeMex
                 {
                     Log.Debug("Init bot...", account.Name);
                     Bot = new Chatbot(account.BotName, account.BotEngine, account.BotEndpoint, account.BotChannel, account.BotUsername, account.BotPassword, account.BotOptions, account.Channel);
-                    var res4 = await Bot.BotInit();
+                    var botInit = await Bot.BotInit();
                     Bot2 = Bot;
                     Inbox.botProcess = Bot2.BotProcess;
-                    if (res4.IsError)
+                    if (botInit.IsError)
                     {
-                        Log.Error("{0}", res4.ErrMsg);
+                        Log.Error("{0}", botInit.ErrMsg);
                         Bot = null;
                         Bot2 = null;
                     }
                     else
-                        Log.Debug("{0}", res4.Output);
+                        Log.Debug("{0}", botInit.Output);
                 }
                 else
                 {

@@ -224,19 +224,18 @@ public partial class Program
         }
     }
 
-    static void SetStaticField(Type className, string fieldName, object value)
+    static void SetStaticField(Type type, string fieldName, object value)
     {
-        Type type = className;
         if (type == null)
         {
-            Console.WriteLine($"Class '{className}' not found.");
+            Console.WriteLine($"Class '{type}' not found.");
             return;
         }
 
         FieldInfo field = type.GetField(fieldName, BindingFlags.Public | BindingFlags.Static);
         if (field == null)
         {
-            Console.WriteLine($"Field '{fieldName}' not found in class '{className}'.");
+            Console.WriteLine($"Field '{fieldName}' not found in class '{type}'.");
             return;
         }
 
@@ -251,7 +250,7 @@ public partial class Program
         }
         catch (Exception ex)
         {
-            Console.WriteLine($"Error setting value for field '{fieldName}' in class '{className}': {ex.Message}");
+            Console.WriteLine($"Error setting value for field '{fieldName}' in class '{type}': {ex.Message}");
         }
     }
 
