@@ -48,7 +48,7 @@ public partial class Program
       Helpers.RabbitMQAgent rabbitMQAgentBroadcast = new Helpers.RabbitMQAgent(
                                clientAgent,
                                Account,
-                               "" + ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain,
+                               ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain,
                                true,
                                false,
                                false,
@@ -85,7 +85,7 @@ public partial class Program
 
         // Product data goes into Tags only when a title is present. Without one, Tags serializes
         // to "{}".
-        if (objProduct != null && !IsNullOrEmpty(objProduct?.data.title))
+        if (objProduct != null && !IsNullOrEmpty(objProduct.data.title))
         {
           PdtData dtPdt = objProduct.data;
           dataProduk.Add("id", dtPdt.id);
@@ -118,8 +118,7 @@ public partial class Program
         Data.Body = "";
         // The forwarded message id is carried in BodyText, and an empty string is used when none
         // exists.
-        var idAlias = message.sent?.forwarded?.message?.id ?? "";
-        Data.BodyText = idAlias;
+        Data.BodyText = message.sent?.forwarded?.message?.id ?? "";
         Data.BodyHtml = "";
         Data.Attachment = "[]";
         Data.DataExcel = null;
@@ -202,9 +201,9 @@ public partial class Program
         // "_<productId>" is appended, so each product opens its own conversation, e.g. "123_abc"
         // with product 9 becomes "123_9". This line dereferences msgContent without a null guard
         // when a product is present.
-        LstQueue.SenderId = objProduct != null ? msgContent.from.Split("_")[0] + "_" + objProduct.data.id : msgContent?.from.Split("_")[0].ToString();
+        LstQueue.SenderId = objProduct != null ? msgContent.from.Split("_")[0] + "_" + objProduct.data.id : msgContent?.from.Split("_")[0];
         LstQueue.SenderName = objUserLogin != null ? objUserLogin.name : "";
-        LstQueue.ToId = objProduct != null ? msgContent?.to.Split("_")[0] + "_" + objProduct.data.id : msgContent?.to.Split("_")[0].ToString();
+        LstQueue.ToId = objProduct != null ? msgContent?.to.Split("_")[0] + "_" + objProduct.data.id : msgContent?.to.Split("_")[0];
         LstQueue.ToName = objUser != null ? (objProduct != null ? objUser.data.name + "[" + objProduct.data.title + "]" : objUser.data.name) : "";
         LstQueue.Data = Data;
         LstQueue.Detail = Detail;
@@ -219,11 +218,11 @@ public partial class Program
       }
       Step = 99;
 
-      rabbitMQAgentBroadcast.BasicPublish("", "" + ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, null, Newtonsoft.Json.JsonConvert.SerializeObject(LstQueue));
+      rabbitMQAgentBroadcast.BasicPublish("", ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, null, Newtonsoft.Json.JsonConvert.SerializeObject(LstQueue));
     }
     catch (Exception ex)
     {
-      Console.WriteLine($"RabbitAccount step {Step}: {ex.Message}", "Error");
+      Console.WriteLine($"RabbitAccount step {Step}: {ex.Message}");
       Log.Error($"RabbitAccount step {Step}: {ex.Message}");
     }
   }
@@ -243,7 +242,7 @@ public partial class Program
       Helpers.RabbitMQAgent rabbitMQAgentBroadcast = new Helpers.RabbitMQAgent(
                               clientAgent,
                               Account,
-                              "" + ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain,
+                              ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain,
                               true,
                               false,
                               false,
@@ -281,8 +280,7 @@ public partial class Program
         Data.Body = "";
         // No source message id exists for a bot reply, so a random 10-character string fills the
         // BodyText alias slot.
-        var idAlias = new RandomGenerator().RandomString(10, false) ?? "";
-        Data.BodyText = idAlias;
+        Data.BodyText = new RandomGenerator().RandomString(10, false) ?? "";
         Data.BodyHtml = "";
         Data.Attachment = "[]";
         Data.DataExcel = null;
@@ -355,7 +353,7 @@ public partial class Program
       Step = 99;
       // As in the other publishers, nothing is published when building the model failed.
       if(LolosTryCatch)
-        rabbitMQAgentBroadcast.BasicPublish("", "" + ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, null, Newtonsoft.Json.JsonConvert.SerializeObject(LstQueue));
+        rabbitMQAgentBroadcast.BasicPublish("", ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, null, Newtonsoft.Json.JsonConvert.SerializeObject(LstQueue));
     }
     catch (Exception ex)
     {
@@ -395,7 +393,7 @@ public partial class Program
       Helpers.RabbitMQAgent rabbitMQAgentBroadcast = new Helpers.RabbitMQAgent(
                               clientAgent,
                               Account,
-                              "" + ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain,
+                              ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain,
                               true,
                               false,
                               false,
@@ -444,7 +442,7 @@ public partial class Program
         Detail.Subject = errorMsg;
         // tipeText selects text (1); otherwise the item is typed as an image (3) and message is
         // expected to hold the file reference.
-        Detail.BodyType = tipeText == true ? 1 : 3;
+        Detail.BodyType = tipeText ? 1 : 3;
         Detail.Body = message;
         Detail.Status = 1;
         Detail.Tags = "";
@@ -485,15 +483,15 @@ public partial class Program
       }
       catch (Exception ex)
       {
-        Log.Error($"RabbitAccountFailed step {Step}: {ex.Message}", "Error");
+        Log.Error($"RabbitAccountFailed step {Step}: {ex.Message}");
         return;
       }
       Step = 99;
-      rabbitMQAgentBroadcast.BasicPublish("", "" + ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, null, Newtonsoft.Json.JsonConvert.SerializeObject(LstQueue));
+      rabbitMQAgentBroadcast.BasicPublish("", ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, null, Newtonsoft.Json.JsonConvert.SerializeObject(LstQueue));
     }
     catch (Exception ex)
     {
-      Log.Error($"RabbitAccountFailed step {Step}: {ex.Message}", "Error");
+      Log.Error($"RabbitAccountFailed step {Step}: {ex.Message}");
     }
   }
 
@@ -734,23 +732,14 @@ public partial class Program
       // parsing.
       string strUser = HttpUtility.UrlDecode(OlxSession.user).Replace("j:", "");
       objUserLogin = JsonConvert.DeserializeObject<OlxCoIdUser>(strUser);
-      // Define the token components
-      char separator1 = '\u0000'; // Null character
       string userId = objUserLogin.id.ToString();
-      char separator2 = '\u0000'; // Null character
-      string value2 = OlxSession.ct;
-
-      // Construct the token by concatenating parts
-      string token = separator1 + userId + "_olxid" + separator2 + value2;
+      string token = "\0" + userId + "_olxid\0" + OlxSession.ct;
 
       OlxCoIdLogin OlxCoIdLogin = new OlxCoIdLogin()
       {
         mechanism = "PLAIN",
         text = Convert.ToBase64String(Encoding.UTF8.GetBytes(token))
       };
-
-      Step = 2;
-      JObject jsonObject = JObject.FromObject(OlxCoIdLogin);
 
       Step = 3;
       // Create a namespace for the XML element
@@ -883,7 +872,7 @@ public partial class Program
     {
       Step = 1;
       client.Send("<iq xmlns=\"jabber:client\" type=\"set\" id=\"" + Guid.NewGuid().ToString() + "\"><enable xmlns=\"urn:xmpp:carbons:2\"/></iq>");
-      client.Send($"<iq xmlns=\"jabber:client\" type=\"get\" from=\"{objUserLogin?.id}_olxid@olxid\" id=\"{Guid.NewGuid().ToString()}\"><query xmlns=\"jabber:iq:jwt\"/></iq>");
+      client.Send($"<iq xmlns=\"jabber:client\" type=\"get\" from=\"{objUserLogin?.id}_olxid@olxid\" id=\"{Guid.NewGuid()}\"><query xmlns=\"jabber:iq:jwt\"/></iq>");
       client.Send("<iq xmlns=\"jabber:client\" type=\"get\" id=\"" + Guid.NewGuid().ToString() + "\"><blocklist xmlns=\"urn:xmpp:blocking\"/></iq>");
     }
     catch (Exception ex)

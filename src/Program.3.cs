@@ -44,7 +44,7 @@ namespace ElmeMex
         static int MaxReconnected = 3;
         static int CountReconnected = 0;
         static bool IsRunningReconnect = false;
-        static Boolean IsConnected = true;
+        static bool IsConnected = true;
         static CancellationTokenSource cancellationTokenSourceReconnect = new CancellationTokenSource();
         static CancellationTokenSource cancellationTokenSourcePing = new CancellationTokenSource();
         static int CountPing = 2;

@@ -97,16 +97,12 @@ namespace ElmeMex
                 #region run webface
                 step = 3;
                 var logger = factory.CreateLogger<WebsocketClient>();
-                Func<ClientWebSocket> socketFactory = () =>
+                Func<ClientWebSocket> socketFactory = () => new ClientWebSocket()
                 {
-                    var s = new ClientWebSocket()
+                    Options =
                     {
-                        Options =
-                        {
-                            KeepAliveInterval = TimeSpan.FromSeconds(5),
-                        }
-                    };
-                    return s;
+                        KeepAliveInterval = TimeSpan.FromSeconds(5),
+                    }
                 };
                 step = 4;
                 var url = new Uri(OlxAddress(WsUrl));
@@ -302,7 +298,7 @@ namespace ElmeMex
                 step = 1;
                 if (Account.BotActive == 1)
                 {
-                    Log.Debug("Init bot...", account.Name);
+                    Log.Debug("Init bot...");
                     Bot = new Chatbot(account.BotName, account.BotEngine, account.BotEndpoint, account.BotChannel, account.BotUsername, account.BotPassword, account.BotOptions, account.Channel);
                     var botInit = await Bot.BotInit();
                     Bot2 = Bot;

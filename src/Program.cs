@@ -177,9 +177,9 @@ public partial class Program
             // over this link, so a dropped link is treated as final and the disconnection handler
             // exits the process.
             clientAgent.IsReconnectionEnabled = false;
-            clientAgent.ReconnectTimeout = default(TimeSpan?);
-            clientAgent.LostReconnectTimeout = default(TimeSpan?);
-            clientAgent.ErrorReconnectTimeout = default(TimeSpan?);
+            clientAgent.ReconnectTimeout = null;
+            clientAgent.LostReconnectTimeout = null;
+            clientAgent.ErrorReconnectTimeout = null;
 
             clientAgent.ReconnectionHappened.Subscribe(info =>
             {
@@ -533,8 +533,7 @@ public partial class Program
                 Data.ShortLink = 0;
                 Data.BodyType = 0;
                 Data.Body = "";
-                string idAlias = message.id ?? "";
-                Data.BodyText = idAlias;
+                Data.BodyText = message.id ?? "";
                 Data.BodyHtml = "";
                 Data.Attachment = "[]";
                 Data.DataExcel = null;
@@ -559,8 +558,7 @@ public partial class Program
                     ImgContact.Add("Filename", message.voice.url);
                     ImgContact.Add("OriginalName", "");
                     ImgContact.Add("FileSize", "");
-                    var JsonFile = JsonConvert.SerializeObject(ImgContact);
-                    Detail.Body = JsonFile;
+                    Detail.Body = JsonConvert.SerializeObject(ImgContact);
                 }
                 else if (Detail.BodyType == 3)
                 {
@@ -568,8 +566,7 @@ public partial class Program
                     ImgContact.Add("Filename", message.image.url);
                     ImgContact.Add("OriginalName", "");
                     ImgContact.Add("FileSize", "");
-                    var JsonFile = JsonConvert.SerializeObject(ImgContact);
-                    Detail.Body = JsonFile;
+                    Detail.Body = JsonConvert.SerializeObject(ImgContact);
                 }
                 else if (Detail.BodyType == 9)
                 {
@@ -607,9 +604,9 @@ public partial class Program
                 // Only the part of the sender id before the first underscore is kept. With a
                 // product, its id is appended, giving one contact per buyer per listing. For
                 // example, "123_x" with product 77 becomes "123_77".
-                LstQueue.SenderId = objProduct != null ? message.from.Split("_")[0] + "_" + objProduct.data.id : message.from.Split("_")[0].ToString();
+                LstQueue.SenderId = objProduct != null ? message.from.Split("_")[0] + "_" + objProduct.data.id : message.from.Split("_")[0];
                 LstQueue.SenderName = objUser != null ? objProduct != null ? objUser.data.name + "[" + objProduct.data.title + "]" : objUser.data.name : "";
-                LstQueue.ToId = objProduct != null ? message.to.Split("_")[0] + "_" + objProduct.data.id : message.to.Split("_")[0].ToString();
+                LstQueue.ToId = objProduct != null ? message.to.Split("_")[0] + "_" + objProduct.data.id : message.to.Split("_")[0];
                 LstQueue.ToName = objUserLogin != null ? objUserLogin.name : "";
                 LstQueue.Data = Data;
                 LstQueue.Detail = Detail;
