@@ -835,7 +835,7 @@ public partial class Program
       {
         type = "set",
         id = Guid.NewGuid().ToString(),
-        bind = new OlxCoIdJabberResourceResource()
+        bind = new OlxCoIdJabberResourceBind()
         {
           resource = "pwaDesktop-1719797834695"
         }

@@ -63,10 +63,10 @@ namespace ElmeMex
 
         [JsonProperty("@id")]
         public string id { get; set; }
-        public OlxCoIdJabberResourceResource bind { get; set; }
+        public OlxCoIdJabberResourceBind bind { get; set; }
     }
 
-    public class OlxCoIdJabberResourceResource
+    public class OlxCoIdJabberResourceBind
     {
         public string resource { get; set; }
     }
