@@ -40,24 +40,24 @@ public partial class Program
     try
     {
       Step = 4;
-      Dictionary<string, object> argm = new Dictionary<string, object>();
+      Dictionary<string, object> queueArgs = new Dictionary<string, object>();
       // The queue is declared with a per-message TTL, so items not consumed within
       // ChatM.RabbitExpired are dropped by the broker. Every publisher to this queue must pass the
       // same arguments, because RabbitMQ rejects a redeclare whose arguments differ.
-      argm.Add("x-message-ttl", ChatM.RabbitExpired);
-      Helpers.RabbitMQAgent rabbitMQAgentBroadcast = new Helpers.RabbitMQAgent(
+      queueArgs.Add("x-message-ttl", ChatM.RabbitExpired);
+      Helpers.RabbitMQAgent rabbitMQAgent = new Helpers.RabbitMQAgent(
                                clientAgent,
                                Account,
                                ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain,
                                true,
                                false,
                                false,
-                               argm
+                               queueArgs
                              );
 
       Step = 5;
       // model to RabbitMsg
-      RabbitMsg LstQueue = new RabbitMsg();
+      RabbitMsg queueItem = new RabbitMsg();
       Campaign Data = new Campaign();
       CampaignResult Detail = new CampaignResult();
       CampaignContact Contact = new CampaignContact();
@@ -65,7 +65,7 @@ public partial class Program
       // item reaches the queue.
       try
       {
-        // LstQueue
+        // queueItem
         Step = 6;
         // The campaign id carries the caller's msgId, which defaults to 0 when none is given.
         Data.Id = msgId;
@@ -144,19 +144,19 @@ public partial class Program
         }
         else if (Detail.BodyType == 2)
         {
-          Dictionary<string, object> ImgContact = new Dictionary<string, object>();
-          ImgContact.Add("Filename", msgContent.voice.url);
-          ImgContact.Add("OriginalName", "");
-          ImgContact.Add("FileSize", "");
-          Detail.Body = Newtonsoft.Json.JsonConvert.SerializeObject(ImgContact);
+          Dictionary<string, object> attachment = new Dictionary<string, object>();
+          attachment.Add("Filename", msgContent.voice.url);
+          attachment.Add("OriginalName", "");
+          attachment.Add("FileSize", "");
+          Detail.Body = Newtonsoft.Json.JsonConvert.SerializeObject(attachment);
         }
         else if (Detail.BodyType == 3)
         {
-          Dictionary<string, object> ImgContact = new Dictionary<string, object>();
-          ImgContact.Add("Filename", msgContent.image.url);
-          ImgContact.Add("OriginalName", "");
-          ImgContact.Add("FileSize", "");
-          Detail.Body = Newtonsoft.Json.JsonConvert.SerializeObject(ImgContact);
+          Dictionary<string, object> attachment = new Dictionary<string, object>();
+          attachment.Add("Filename", msgContent.image.url);
+          attachment.Add("OriginalName", "");
+          attachment.Add("FileSize", "");
+          Detail.Body = Newtonsoft.Json.JsonConvert.SerializeObject(attachment);
         }
         else if (Detail.BodyType == 9)
         {
@@ -192,23 +192,23 @@ public partial class Program
         Step = 9;
         // NextId gives the queue item a non-zero id. Per the existing note, an id of 0 makes it
         // take the LPUSH2 path.
-        LstQueue.Id = IdGenerator2.NextId(); // tanpa ini jadi LPUSH2 karena id nya 0
-        LstQueue.TenantId = ChatM.CurrentUser.TenantId;
-        LstQueue.Secret = ChatM.CurrentUser.Secret;
-        LstQueue.Cmd = "Account";
-        LstQueue.Source = "Success";
+        queueItem.Id = IdGenerator2.NextId(); // tanpa ini jadi LPUSH2 karena id nya 0
+        queueItem.TenantId = ChatM.CurrentUser.TenantId;
+        queueItem.Secret = ChatM.CurrentUser.Secret;
+        queueItem.Cmd = "Account";
+        queueItem.Source = "Success";
         // Peer ids keep only the part before the first "_". When a product is known,
         // "_<productId>" is appended, so each product opens its own conversation, e.g. "123_abc"
         // with product 9 becomes "123_9". This line dereferences msgContent without a null guard
         // when a product is present.
-        LstQueue.SenderId = objProduct != null ? msgContent.from.Split("_")[0] + "_" + objProduct.data.id : msgContent?.from.Split("_")[0];
-        LstQueue.SenderName = objUserLogin != null ? objUserLogin.name : "";
-        LstQueue.ToId = objProduct != null ? msgContent?.to.Split("_")[0] + "_" + objProduct.data.id : msgContent?.to.Split("_")[0];
-        LstQueue.ToName = objUser != null ? (objProduct != null ? objUser.data.name + "[" + objProduct.data.title + "]" : objUser.data.name) : "";
-        LstQueue.Data = Data;
-        LstQueue.Detail = Detail;
-        LstQueue.Created = DateTime.Now.ToUniversalTime();
-        LstQueue.Contact = Contact;
+        queueItem.SenderId = objProduct != null ? msgContent.from.Split("_")[0] + "_" + objProduct.data.id : msgContent?.from.Split("_")[0];
+        queueItem.SenderName = objUserLogin != null ? objUserLogin.name : "";
+        queueItem.ToId = objProduct != null ? msgContent?.to.Split("_")[0] + "_" + objProduct.data.id : msgContent?.to.Split("_")[0];
+        queueItem.ToName = objUser != null ? (objProduct != null ? objUser.data.name + "[" + objProduct.data.title + "]" : objUser.data.name) : "";
+        queueItem.Data = Data;
+        queueItem.Detail = Detail;
+        queueItem.Created = DateTime.Now.ToUniversalTime();
+        queueItem.Contact = Contact;
       }
       catch (Exception ex)
       {
@@ -218,7 +218,7 @@ public partial class Program
       }
       Step = 99;
 
-      rabbitMQAgentBroadcast.BasicPublish("", ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, null, Newtonsoft.Json.JsonConvert.SerializeObject(LstQueue));
+      rabbitMQAgent.BasicPublish("", ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, null, Newtonsoft.Json.JsonConvert.SerializeObject(queueItem));
     }
     catch (Exception ex)
     {
@@ -237,21 +237,21 @@ public partial class Program
     try
     {
       Step = 4;
-      Dictionary<string, object> argm = new Dictionary<string, object>();
-      argm.Add("x-message-ttl", ChatM.RabbitExpired);
-      Helpers.RabbitMQAgent rabbitMQAgentBroadcast = new Helpers.RabbitMQAgent(
+      Dictionary<string, object> queueArgs = new Dictionary<string, object>();
+      queueArgs.Add("x-message-ttl", ChatM.RabbitExpired);
+      Helpers.RabbitMQAgent rabbitMQAgent = new Helpers.RabbitMQAgent(
                               clientAgent,
                               Account,
                               ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain,
                               true,
                               false,
                               false,
-                              argm
+                              queueArgs
                             );
 
       Step = 5;
       // model to RabbitMsg
-      RabbitMsg LstQueue = new RabbitMsg();
+      RabbitMsg queueItem = new RabbitMsg();
       Campaign Data = new Campaign();
       CampaignResult Detail = new CampaignResult();
       CampaignContact Contact = new CampaignContact();
@@ -259,7 +259,7 @@ public partial class Program
       bool LolosTryCatch = true;
       try
       {
-        // LstQueue
+        // queueItem
         Step = 6;
         Data.Id = 0;
         Data.Name = null;
@@ -304,11 +304,11 @@ public partial class Program
         }
         else if (Detail.BodyType == 3)
         {
-          Dictionary<string, object> ImgContact = new Dictionary<string, object>();
-          ImgContact.Add("Filename", msg);
-          ImgContact.Add("OriginalName", "");
-          ImgContact.Add("FileSize", "");
-          Detail.Body = Newtonsoft.Json.JsonConvert.SerializeObject(ImgContact);
+          Dictionary<string, object> attachment = new Dictionary<string, object>();
+          attachment.Add("Filename", msg);
+          attachment.Add("OriginalName", "");
+          attachment.Add("FileSize", "");
+          Detail.Body = Newtonsoft.Json.JsonConvert.SerializeObject(attachment);
         }
         Detail.Status = 1;
         Detail.Tags = "";
@@ -331,19 +331,19 @@ public partial class Program
         Contact.AccesHash = null;
 
         Step = 9;
-        LstQueue.Id = IdGenerator2.NextId(); // tanpa ini jadi LPUSH2 karena id nya 0
-        LstQueue.TenantId = ChatM.CurrentUser.TenantId;
-        LstQueue.Secret = ChatM.CurrentUser.Secret;
-        LstQueue.Cmd = "Account";
-        LstQueue.Source = "Success";
-        LstQueue.SenderName = null; // Note: diisi pas ada bot handover aja
-        LstQueue.ToId = to;
-        LstQueue.CvrId = null; // Note: diisi pas ada bot handover aja
-        LstQueue.ToName = null; // Note: diisi pas ada bot handover aja
-        LstQueue.Data = Data;
-        LstQueue.Detail = Detail;
-        LstQueue.Contact = Contact;
-        LstQueue.Created = DateTime.Now.ToUniversalTime();
+        queueItem.Id = IdGenerator2.NextId(); // tanpa ini jadi LPUSH2 karena id nya 0
+        queueItem.TenantId = ChatM.CurrentUser.TenantId;
+        queueItem.Secret = ChatM.CurrentUser.Secret;
+        queueItem.Cmd = "Account";
+        queueItem.Source = "Success";
+        queueItem.SenderName = null; // Note: diisi pas ada bot handover aja
+        queueItem.ToId = to;
+        queueItem.CvrId = null; // Note: diisi pas ada bot handover aja
+        queueItem.ToName = null; // Note: diisi pas ada bot handover aja
+        queueItem.Data = Data;
+        queueItem.Detail = Detail;
+        queueItem.Contact = Contact;
+        queueItem.Created = DateTime.Now.ToUniversalTime();
       }
       catch (Exception ex)
       {
@@ -353,7 +353,7 @@ public partial class Program
       Step = 99;
       // As in the other publishers, nothing is published when building the model failed.
       if(LolosTryCatch)
-        rabbitMQAgentBroadcast.BasicPublish("", ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, null, Newtonsoft.Json.JsonConvert.SerializeObject(LstQueue));
+        rabbitMQAgent.BasicPublish("", ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, null, Newtonsoft.Json.JsonConvert.SerializeObject(queueItem));
     }
     catch (Exception ex)
     {
@@ -388,27 +388,27 @@ public partial class Program
       Step = 3;
       ChatM._channel ??= ChatM._connection.CreateModel();
       Step = 4;
-      Dictionary<string, object> argm = new Dictionary<string, object>();
-      argm.Add("x-message-ttl", ChatM.RabbitExpired);
-      Helpers.RabbitMQAgent rabbitMQAgentBroadcast = new Helpers.RabbitMQAgent(
+      Dictionary<string, object> queueArgs = new Dictionary<string, object>();
+      queueArgs.Add("x-message-ttl", ChatM.RabbitExpired);
+      Helpers.RabbitMQAgent rabbitMQAgent = new Helpers.RabbitMQAgent(
                               clientAgent,
                               Account,
                               ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain,
                               true,
                               false,
                               false,
-                              argm
+                              queueArgs
                             );
 
       Step = 5;
       // model to RabbitMsg
-      RabbitMsg LstQueue = new RabbitMsg();
+      RabbitMsg queueItem = new RabbitMsg();
       Campaign Data = new Campaign();
       CampaignResult Detail = new CampaignResult();
       CampaignContact Contact = new CampaignContact();
       try
       {
-        // LstQueue
+        // queueItem
         Step = 6;
         Data.Id = campaignId;
         Data.Name = null;
@@ -466,20 +466,20 @@ public partial class Program
         Contact.AccesHash = null;
 
         Step = 9;
-        LstQueue.Id = IdGenerator2.NextId(); // tanpa ini jadi LPUSH2 karena id nya 0
-        LstQueue.TenantId = ChatM.CurrentUser.TenantId;
-        LstQueue.Secret = ChatM.CurrentUser.Secret;
-        LstQueue.Cmd = "Account";
-        LstQueue.Source = "Failed";
-        LstQueue.SenderId = null; // Note: diisi pas ada bot handover aja
-        LstQueue.SenderName = "";
-        LstQueue.ToId = to;
-        LstQueue.CvrId = cvrId;
-        LstQueue.ToName = null; // Note: diisi pas ada bot handover aja
-        LstQueue.Data = Data;
-        LstQueue.Detail = Detail;
-        LstQueue.Created = DateTime.Now.ToUniversalTime();
-        LstQueue.Contact = Contact;
+        queueItem.Id = IdGenerator2.NextId(); // tanpa ini jadi LPUSH2 karena id nya 0
+        queueItem.TenantId = ChatM.CurrentUser.TenantId;
+        queueItem.Secret = ChatM.CurrentUser.Secret;
+        queueItem.Cmd = "Account";
+        queueItem.Source = "Failed";
+        queueItem.SenderId = null; // Note: diisi pas ada bot handover aja
+        queueItem.SenderName = "";
+        queueItem.ToId = to;
+        queueItem.CvrId = cvrId;
+        queueItem.ToName = null; // Note: diisi pas ada bot handover aja
+        queueItem.Data = Data;
+        queueItem.Detail = Detail;
+        queueItem.Created = DateTime.Now.ToUniversalTime();
+        queueItem.Contact = Contact;
       }
       catch (Exception ex)
       {
@@ -487,7 +487,7 @@ public partial class Program
         return;
       }
       Step = 99;
-      rabbitMQAgentBroadcast.BasicPublish("", ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, null, Newtonsoft.Json.JsonConvert.SerializeObject(LstQueue));
+      rabbitMQAgent.BasicPublish("", ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, null, Newtonsoft.Json.JsonConvert.SerializeObject(queueItem));
     }
     catch (Exception ex)
     {

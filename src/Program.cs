@@ -144,12 +144,12 @@ public partial class Program
 
     public static void SendChangeStatus(ChatM.ObsalinAgent agent)
     {
-        var e = new MessageAgent();
-        e.accountId = Account.Id;
-        e.cmd = "changeStatus";
-        e.data = new Dictionary<string, object>();
-        e.data.Add("agent", JsonConvert.SerializeObject(agent));
-        clientAgent.Send(JsonConvert.SerializeObject(e));
+        var statusMsg = new MessageAgent();
+        statusMsg.accountId = Account.Id;
+        statusMsg.cmd = "changeStatus";
+        statusMsg.data = new Dictionary<string, object>();
+        statusMsg.data.Add("agent", JsonConvert.SerializeObject(agent));
+        clientAgent.Send(JsonConvert.SerializeObject(statusMsg));
     }
 
     public static async Task StartWebsocketAgent(int port)
@@ -478,13 +478,13 @@ public partial class Program
         try
         {
             Step = 4;
-            var argm = new Dictionary<string, object>();
+            var queueArgs = new Dictionary<string, object>();
             // The queue is declared with this TTL, so it must match the arguments the queue
             // already has on the broker, or the declare is rejected.
-            argm.Add("x-message-ttl", ChatM.RabbitExpired);
-            RabbitMQAgent rabbitMQAgent = new RabbitMQAgent(clientAgent, Account, ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, true, false, false, argm);
+            queueArgs.Add("x-message-ttl", ChatM.RabbitExpired);
+            RabbitMQAgent rabbitMQAgent = new RabbitMQAgent(clientAgent, Account, ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, true, false, false, queueArgs);
             Step = 5;
-            RabbitMsg LstQueue = new ChatManagerShared.RabbitMsg();
+            RabbitMsg queueItem = new ChatManagerShared.RabbitMsg();
             Campaign Data = new ChatManagerShared.Campaign();
             CampaignResult Detail = new ChatManagerShared.CampaignResult();
             CampaignContact Contact = new ChatManagerShared.CampaignContact();
@@ -554,19 +554,19 @@ public partial class Program
                 }
                 else if (Detail.BodyType == 2)
                 {
-                    var ImgContact = new Dictionary<string, object>();
-                    ImgContact.Add("Filename", message.voice.url);
-                    ImgContact.Add("OriginalName", "");
-                    ImgContact.Add("FileSize", "");
-                    Detail.Body = JsonConvert.SerializeObject(ImgContact);
+                    var attachment = new Dictionary<string, object>();
+                    attachment.Add("Filename", message.voice.url);
+                    attachment.Add("OriginalName", "");
+                    attachment.Add("FileSize", "");
+                    Detail.Body = JsonConvert.SerializeObject(attachment);
                 }
                 else if (Detail.BodyType == 3)
                 {
-                    var ImgContact = new Dictionary<string, object>();
-                    ImgContact.Add("Filename", message.image.url);
-                    ImgContact.Add("OriginalName", "");
-                    ImgContact.Add("FileSize", "");
-                    Detail.Body = JsonConvert.SerializeObject(ImgContact);
+                    var attachment = new Dictionary<string, object>();
+                    attachment.Add("Filename", message.image.url);
+                    attachment.Add("OriginalName", "");
+                    attachment.Add("FileSize", "");
+                    Detail.Body = JsonConvert.SerializeObject(attachment);
                 }
                 else if (Detail.BodyType == 9)
                 {
@@ -596,22 +596,22 @@ public partial class Program
                 Contact.Username = null;
                 Contact.AccesHash = null;
                 Step = 9;
-                LstQueue.Id = IdGenerator2.NextId();
-                LstQueue.TenantId = ChatM.CurrentUser.TenantId;
-                LstQueue.Secret = ChatM.CurrentUser.Secret;
-                LstQueue.Cmd = "Contact";
-                LstQueue.Source = "InboxCRM";
+                queueItem.Id = IdGenerator2.NextId();
+                queueItem.TenantId = ChatM.CurrentUser.TenantId;
+                queueItem.Secret = ChatM.CurrentUser.Secret;
+                queueItem.Cmd = "Contact";
+                queueItem.Source = "InboxCRM";
                 // Only the part of the sender id before the first underscore is kept. With a
                 // product, its id is appended, giving one contact per buyer per listing. For
                 // example, "123_x" with product 77 becomes "123_77".
-                LstQueue.SenderId = objProduct != null ? message.from.Split("_")[0] + "_" + objProduct.data.id : message.from.Split("_")[0];
-                LstQueue.SenderName = objUser != null ? objProduct != null ? objUser.data.name + "[" + objProduct.data.title + "]" : objUser.data.name : "";
-                LstQueue.ToId = objProduct != null ? message.to.Split("_")[0] + "_" + objProduct.data.id : message.to.Split("_")[0];
-                LstQueue.ToName = objUserLogin != null ? objUserLogin.name : "";
-                LstQueue.Data = Data;
-                LstQueue.Detail = Detail;
-                LstQueue.Created = DateTime.Now.ToUniversalTime();
-                LstQueue.Contact = Contact;
+                queueItem.SenderId = objProduct != null ? message.from.Split("_")[0] + "_" + objProduct.data.id : message.from.Split("_")[0];
+                queueItem.SenderName = objUser != null ? objProduct != null ? objUser.data.name + "[" + objProduct.data.title + "]" : objUser.data.name : "";
+                queueItem.ToId = objProduct != null ? message.to.Split("_")[0] + "_" + objProduct.data.id : message.to.Split("_")[0];
+                queueItem.ToName = objUserLogin != null ? objUserLogin.name : "";
+                queueItem.Data = Data;
+                queueItem.Detail = Detail;
+                queueItem.Created = DateTime.Now.ToUniversalTime();
+                queueItem.Contact = Contact;
             }
             catch (Exception ex)
             {
@@ -625,12 +625,12 @@ public partial class Program
             if (Bot != null && account.BotActive == 1)
             {
                 int type = Detail.BodyType;
-                Inbox.AddMessage(LstQueue.SenderId, LstQueue.SenderName, type == 2 ? message.voice.url : type == 3 ? message.image.url : type == 9 ? "lat: " + message.location?.lat + "\nlon: " + message.location?.lon : message.body, "text");
+                Inbox.AddMessage(queueItem.SenderId, queueItem.SenderName, type == 2 ? message.voice.url : type == 3 ? message.image.url : type == 9 ? "lat: " + message.location?.lat + "\nlon: " + message.location?.lon : message.body, "text");
             }
             Step = 99;
             // An empty exchange publishes through the default exchange, so the routing key is the
             // queue name declared above.
-            rabbitMQAgent.BasicPublish("", ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, null, JsonConvert.SerializeObject(LstQueue));
+            rabbitMQAgent.BasicPublish("", ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, null, JsonConvert.SerializeObject(queueItem));
         }
         catch (Exception ex)
         {
